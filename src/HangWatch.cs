@@ -17,7 +17,7 @@ namespace ScamCheckPro
     /// </summary>
     internal sealed class HangWatch : IDisposable
     {
-        private readonly Timer _timer;
+        private readonly System.Threading.Timer _timer;
         /// <summary>
         /// 1 while a tick is running, 0 otherwise.
         /// </summary>
@@ -41,7 +41,7 @@ namespace ScamCheckPro
         public HangWatch()
         {
             // The first tick comes 10 s after start, then one every 3 s, on thread-pool threads.
-            _timer = new Timer(_ => Tick(), null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(3));
+            _timer = new System.Threading.Timer(_ => Tick(), null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(3));
         }
 
         private void Tick()

@@ -449,7 +449,7 @@ internal sealed class LicenseService : IDisposable
     {
         if (TryDemoKey(cfg, key, out bool demoOk)) return demoOk ? LicenseCheck.Active : LicenseCheck.Inactive;   // only while test keys are honoured
         if (ProCodes.Available(cfg) && ProCodes.Normalize(key) is { } code)
-            return ProCodes.Ask(cfg, code).Result switch
+            return ProCodes.Ask(cfg, code).result switch
             {
                 ProCodes.Result.Good => LicenseCheck.Active,
                 ProCodes.Result.Ended => LicenseCheck.Inactive,

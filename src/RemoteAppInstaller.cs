@@ -109,8 +109,8 @@ internal static class RemoteAppInstaller
                 // The ceiling applies only when the server states a length.
                 if (len.HasValue && len.Value > 300_000_000)  // 300 MB sanity ceiling
                     return (null, "The file was much bigger than expected, so it was stopped.");
-                await using var net = await resp.Content.ReadAsStreamAsync();
-                await using var fs = File.Create(file);
+                using var net = await resp.Content.ReadAsStreamAsync();
+                using var fs = File.Create(file);
                 await net.CopyToAsync(fs);
             }
 

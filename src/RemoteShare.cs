@@ -151,7 +151,7 @@ internal static class RemoteShare
             try { err = JsonDocument.Parse(body).RootElement.GetProperty("error").GetString() ?? ""; } catch { }
             return resp.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.NotFound
                 ? (false, "The server didn't accept this computer (its plan may have ended). Please call us instead.")
-                : resp.StatusCode is HttpStatusCode.RequestEntityTooLarge or HttpStatusCode.TooManyRequests
+                : resp.StatusCode is HttpStatusCode.RequestEntityTooLarge or (HttpStatusCode)429
                     ? (false, err.Length > 0 ? err : "That's more than can be sent right now. Please call us instead.")
                     : (false, "It couldn't be sent. Make sure this computer is online and try again, or call us.");
         }

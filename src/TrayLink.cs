@@ -118,7 +118,7 @@ internal sealed class TrayLink : IDisposable {
         if (what == "who") return AlertEmails.SaveWhoLocal(a[2], a[3]) ? 0 : 1;
         // The labels are saved first. The code reflects only whether the address list changed, so
         // re-adding an existing address answers 1.
-        if (what == "add") { if (a.Length == 5) AlertEmails.SaveWhoLocal(a[3], a[4]); return AlertEmails.AddLocal(a[2]) == AlertEmails.ChangeResult.Changed ? 0 : 1; }
+        if (what == "add") { if (a.Length == 5) AlertEmails.SaveWhoLocal(a[3], a[4]); return AlertEmails.AddLocal(a[2]) == AlertEmails.AddResult.Added ? 0 : 1; }
         return AlertEmails.RemoveLocal(a[2]) ? 0 : 1;
     }
 

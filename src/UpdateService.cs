@@ -256,12 +256,12 @@ internal sealed class UpdateService : IDisposable
         {
             // Only the stable manifest is required. A missing or unverified early manifest leaves
             // a null, and the stable one can still win.
-            var m = LoadSigned(baseUrl, name, required: name == "manifest.json", out var missing);
+            var got = LoadSigned(baseUrl, name, required: name == "manifest.json", out var missing);
             // A 404 on the stable manifest is remembered rather than returned, so a newer early
             // manifest can still be picked.
             if (name == "manifest.json" && missing) notPublished = true;
-            else if (m is null && name == "manifest.json") return UpdateCheckResult.Unreachable;
-            fetched.Add(m);
+            else if (got is null && name == "manifest.json") return UpdateCheckResult.Unreachable;
+            fetched.Add(got);
         }
         int idx = UpdateChannel.Pick(fetched.Select(x => x?.AppVersion).ToList());
         if (idx < 0)
