@@ -75,8 +75,16 @@ internal sealed class TabStrip : BrandControl
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = Begin(e);
-        using var nameFont = BrandFonts.BodyBold;
         using var stateFont = BrandFonts.Small;
+        // Names that don't all fit in the body font are drawn in the smaller chip font.
+        var nameFont = BrandFonts.BodyBold;
+        int room = _items.Length == 0 ? 0 : TabRect(0).Width - BrandUi.S(8);
+        if (_items.Any(t => TextRenderer.MeasureText(t.Split('\n')[0], nameFont).Width > room))
+        {
+            nameFont.Dispose();
+            nameFont = BrandFonts.Chip;
+        }
+        using var _ = nameFont;
         for (int i = 0; i < _items.Length; i++)
         {
             var rc = TabRect(i);
