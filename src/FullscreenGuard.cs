@@ -105,7 +105,7 @@ sealed class FullscreenGuard : IDisposable
                 if (hash == _handledHash) return;
                 _handledHash = hash;
                 Log.Warn($"Auto-escaping full-screen scam locker in '{procName}'.");
-                RiskSignals.Record("A fake virus warning took over the screen (closed automatically)", elevated: true, confirmed: true, benign: false);
+                RiskSignals.Record("A fake virus warning took over the screen (closed automatically)", serious: true, alertFamily: true, routine: false);
                 EscapeNow(auto: true);
                 return;
             }

@@ -107,7 +107,7 @@ internal sealed class PaymentGuard : IDisposable
         if (_snooze.TryGetValue(key, out var until) && DateTime.UtcNow < until) return;
 
         Log.Warn($"Payment stop card: {cat.Key} (risk={risk}, session={sessionActive}) at {PaymentPages.HostOf(url)}.");
-        if (sessionActive) RiskSignals.Record($"Opened a payment page ({cat.Noun}) while someone was connected ({tool})", alarm: true, session: true);
+        if (sessionActive) RiskSignals.Record($"Opened a payment page ({cat.Noun}) while someone was connected ({tool})", serious: true, alertFamily: true);
         // Kept so Tick and Consider can tell a card is showing; a closed modeless form is disposed
         // and no longer counts.
         _open = BuildStopCard(cat, risk, sessionActive, tool, recent, key);
@@ -163,7 +163,7 @@ internal sealed class PaymentGuard : IDisposable
                     try { _disconnect?.Invoke(); }
                     catch (Exception ex) { Log.Error("disconnect: " + ex.Message); }
                 }
-                RiskSignals.Record("Said someone asked them to pay with " + cat.Noun, alarm: true, session: true);
+                RiskSignals.Record("Said someone asked them to pay with " + cat.Noun, serious: true, alertFamily: true);
                 try { Answered?.Invoke(cat, true); } catch (Exception ex) { Log.Error("payment answered: " + ex.Message); }
                 ShowHelpSteps(cat, sessionActive);
             }));

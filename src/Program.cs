@@ -638,9 +638,9 @@ internal static class Program
                 catch { /* already exited */ }
             }
             Thread.Sleep(1000);   // let file handles release
-            string version = Path.GetFileName(staging);
-            // The staging folder's last path segment is taken as the version recorded on success
-            // or failure.
+            // The version is the staging folder's first segment under the staging root: the exe
+            // may have been staged in a subfolder of the version's folder.
+            string version = UpdateSelfTest.VersionOf(staging, Path.Combine(Log.Dir, "staging"));
             int fails = CopyDirectory(staging, dir);
             // Only a full copy whose program file carries the release's version counts as installed.
             if (fails == 0 && SameAppVersion(staging, dir))

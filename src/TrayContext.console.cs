@@ -310,12 +310,12 @@ namespace ScamCheckPro
                 try
                 {
                     var state = TrayMenuPlan.For(
-                        serviceAreaLocal: ServiceArea.Local(_cfg),
-                        buttonEnabled: _cfg.EnableCheckButton,
-                        buttonHidden: FloatingCheckButton.UserHid(),
-                        codeProduct: _cfg.EnforceLicense && ProCodes.Available(_cfg),
-                        needsCode: _license?.NeedsCode == true,
-                        keyGesture: (Control.ModifierKeys & Keys.Shift) == Keys.Shift,
+                        inServiceArea: ServiceArea.Local(_cfg),
+                        checkButtonOn: _cfg.EnableCheckButton,
+                        buttonHiddenByUser: FloatingCheckButton.UserHid(),
+                        codesInUse: _cfg.EnforceLicense && ProCodes.Available(_cfg),
+                        needsActivation: _license?.NeedsCode == true,
+                        shiftHeld: (Control.ModifierKeys & Keys.Shift) == Keys.Shift,
                         pinSet: TechPin.IsSet);
                     help.Visible = state.ShowHelp;
                     showBtn.Visible = state.ShowCheckButton;
@@ -391,7 +391,7 @@ namespace ScamCheckPro
                 {
                     // The code is marked required only while the install still needs one. From the
                     // menu it can otherwise be dismissed.
-                    if (ProCodeActions.Run(_cfg, required: _license?.NeedsCode == true)) TakeInNewCode();
+                    if (ProCodeActions.Run(_cfg, first: _license?.NeedsCode == true)) TakeInNewCode();
                 }
                 catch (Exception ex) { Log.Error("enter code: " + ex.Message); }
                 finally { _activationOpen = false; }
@@ -541,9 +541,9 @@ namespace ScamCheckPro
                 if (FloatingCheckButton.UserHid()) return;
 
                 var b = CheckButton();
-                // persist: false, so showing it from a sync is not stored as the user's own
+                // clearHidden: false, so showing it from a sync is not stored as the user's own
                 // choice. ShowCheckButton stores one.
-                if (!b.Visible) b.ShowButton(persist: false);
+                if (!b.Visible) b.ShowButton(clearHidden: false);
             }
             catch (Exception ex) { Log.Error("check button: " + ex.Message); }
         }
@@ -554,7 +554,7 @@ namespace ScamCheckPro
             {
                 try
                 {
-                    if (_cfg.EnableCheckButton) CheckButton().ShowButton(persist: true);
+                    if (_cfg.EnableCheckButton) CheckButton().ShowButton(clearHidden: true);
                 }
                 catch (Exception ex) { Log.Error("show check button: " + ex.Message); }
             });
@@ -587,7 +587,7 @@ namespace ScamCheckPro
                     RiskSignals.Record((s.Kind == RemoteSessionWatch.Kind.Live
                             ? "Someone connected to the computer with " + s.Tool
                             : s.Tool + " (a remote-control program) was opened"),
-                        warn: true, activate: true, remotePcFlag: false);
+                        serious: true, alertFamily: true, routine: false);
                 // A connection stop is noted only for Live warnings. Open warnings are recorded
                 // but do not call NoteStop.
                 if (s.Kind == RemoteSessionWatch.Kind.Live) PcStats.NoteStop();

@@ -109,7 +109,7 @@ namespace ScamCheckPro
             {
                 RiskSignals.Record(
                     "BelleZa Scam Check Pro had been closed without using Exit (for example from Task Manager) and was restarted automatically",
-                    warn: false, activate: true, remotePcFlag: false);
+                    serious: false, alertFamily: true, routine: false);
             }
             else if (restarted == "crash")
             {
@@ -458,7 +458,7 @@ namespace ScamCheckPro
                             try
                             {
                                 BlockHistory.Add("add-on", name, why);
-                                RiskSignals.Record("Blocked a risky new browser add-on: " + name + " (" + why + ")", warn: false, activate: true, remotePcFlag: false);
+                                RiskSignals.Record("Blocked a risky new browser add-on: " + name + " (" + why + ")", serious: false, alertFamily: true, routine: false);
                                 _tray.ShowBalloonTip(6000,
                                     _cfg.BusinessName + " blocked a browser add-on",
                                     name + " was turned off: " + why + ". You can allow it again on the Flagged programs tab.",
@@ -514,7 +514,7 @@ namespace ScamCheckPro
                 if (_cfg.EnablePaymentCircuitBreaker)
                 {
                     _payment = new PaymentGuard(_cfg, _ui,
-                        riskySession: () => (_session?.RiskySessionActive == true, _session?.RiskyTool ?? ""),
+                        session: () => (_session?.RiskySessionActive == true, _session?.RiskyTool ?? ""),
                         disconnect: () => _session?.DisconnectCurrent());
                     _payment.Start();
                 }
@@ -549,7 +549,7 @@ namespace ScamCheckPro
             try
             {
                 if (_cfg.EnableTamperWatch)
-                    _tamper = new TamperWatch(_cfg, _ui, rebuildBlocks: () => _process?.ReapplyStaticBlocks())
+                    _tamper = new TamperWatch(_cfg, _ui, reapplyBlocks: () => _process?.ReapplyStaticBlocks())
                     { OpenGetHelp = OpenGetHelp };
             }
             catch (Exception ex) { Log.Error("TamperWatch start: " + ex.Message); }
@@ -681,7 +681,7 @@ namespace ScamCheckPro
                     {
                         RiskSignals.Record(
                             "A protection was turned off on this computer: " + ProtectionSettings.Title(k),
-                            warn: false, activate: true, remotePcFlag: true);
+                            serious: false, alertFamily: true, routine: true);
                     }
                 }
             }
@@ -913,7 +913,7 @@ namespace ScamCheckPro
 
                 // Only a stored code is passed on. Cancelling the dialog leaves NeedsCode true, so
                 // the next tick prompts again.
-                if (ProCodeActions.Run(_cfg, required: true)) TakeInNewCode();
+                if (ProCodeActions.Run(_cfg, first: true)) TakeInNewCode();
             }
             catch (Exception ex) { Log.Error("activation prompt: " + ex.Message); }
             finally { _activationOpen = false; }
@@ -1028,7 +1028,7 @@ namespace ScamCheckPro
                 // The allow entry is stored as AllowedSites.Token(host), not the raw host.
                 IgnoreStore.Allow(new string[] { AllowedSites.Token(host) });
                 BlockHistory.Add("website", host, "allowed by the person (open it anyway)");
-                RiskSignals.Record("Allowed a blocked website: " + host, warn: false, activate: true, remotePcFlag: true);
+                RiskSignals.Record("Allowed a blocked website: " + host, serious: false, alertFamily: true, routine: true);
 
                 // All three site blockers are refreshed. The URL block rewrite runs on the thread
                 // pool because it reloads the store and touches the system.
@@ -1059,7 +1059,7 @@ namespace ScamCheckPro
                     else _blockDedupe.Closed(kind, subject);
 
                     var words = BlockWording.For(kind, subject);
-                    RiskSignals.Record(words.Alert, warn: true, activate: true, remotePcFlag: false);
+                    RiskSignals.Record(words.Alert, serious: true, alertFamily: true, routine: false);
                     _tray.ShowBalloonTip(6000,
                         _cfg.BusinessName + " blocked " + words.What,
                         subject + " was blocked. If someone told you to open it, hang up.",
