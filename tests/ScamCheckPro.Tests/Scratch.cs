@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The tests share the program's data folders, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ScamCheckPro.Tests;
 
 /// <summary>
