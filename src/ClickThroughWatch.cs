@@ -206,7 +206,7 @@ internal sealed class ClickThroughWatch : IDisposable
     private static string Key(string url)
     {
         var p = ClickThrough.Parse(url);
-        return p is null ? "" : p.Value.host + p.Value.path;
+        return p is null ? "" : p.Value.Host + p.Value.Path;
     }
 
     // True when this URL is not among the last 400 seen this run.
@@ -299,7 +299,7 @@ internal sealed class ClickThroughWatch : IDisposable
         for (int i = 0; i < 6; i++)
         {
             var p = ClickThrough.Parse(url);
-            if (p is null || !ClickThrough.IsLinkService(p.Value.host, p.Value.path)) break;
+            if (p is null || !ClickThrough.IsLinkService(p.Value.Host, p.Value.Path)) break;
             Thread.Sleep(1500);
             string next = ScreenCapture.ReadUrl(fg);
             // An empty read means the address is no longer readable, so the check is abandoned.
@@ -315,7 +315,7 @@ internal sealed class ClickThroughWatch : IDisposable
 
         var parsed = ClickThrough.Parse(url);
         if (parsed is null) return;
-        string host = parsed.Value.host, reg = SiteFactsService.RegistrableOf(host);
+        string host = parsed.Value.Host, reg = SiteFactsService.RegistrableOf(host);
 
         lock (_gate)
         {
@@ -341,7 +341,7 @@ internal sealed class ClickThroughWatch : IDisposable
         // The time is stamped before the notice is shown, so a second check of the same domain
         // that is already running returns early.
         lock (_gate) _told[reg] = DateTime.UtcNow;
-        RiskSignals.Record("A link in an email opened a website that is not what the email claimed to be", moreLikely: true, alsoInEmail: true);
+        RiskSignals.Record("A link in an email opened a website that is not what the email claimed to be", serious: true, alertFamily: true);
         // Analyze runs on a pool thread, and the form has to be made on the UI thread.
         try { _ui.BeginInvoke(new Action(() => Show(verdict))); }
         catch (Exception ex) { Log.Error("click-through show: " + ex.Message); }

@@ -413,7 +413,7 @@ sealed class EmailGuard : IDisposable
         // Without a window handle nothing is shown and no risk signal is recorded. The banner is
         // created once on the UI thread and reused.
         if (!_ui.IsHandleCreated) return;
-        RiskSignals.Record(web ? "Deceptive web page warning" : "Scam email warning", protectedNow: true);
+        RiskSignals.Record(web ? "Deceptive web page warning" : "Scam email warning", serious: true);
         _ui.BeginInvoke(new Action(() =>
         {
             _banner ??= new WarningBanner(_cfg, OnBannerDismissed);

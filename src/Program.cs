@@ -182,7 +182,7 @@ internal static class Program
             }
             CheckService.RiskNow = () => LiveRemoteSession(cfg);
             if (args.Length >= 2 && args[1].Equals("paste", StringComparison.OrdinalIgnoreCase))
-            { Application.Run(new CheckForm(cfg, null, paste: true)); return; }
+            { Application.Run(new CheckForm(cfg, null, startWithPaste: true)); return; }
 
             Thread.Sleep(300);           // let the user's browser come to the front
             ScreenSnapshot? shot = null;
@@ -192,7 +192,7 @@ internal static class Program
                 if (target != IntPtr.Zero) shot = ScreenCapture.Take(target);
             }
             catch (Exception ex) { Log.Error("--check capture: " + ex.Message); }
-            Application.Run(new CheckForm(cfg, shot, paste: false));
+            Application.Run(new CheckForm(cfg, shot, startWithPaste: false));
             return;
         }
 

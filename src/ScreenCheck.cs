@@ -17,7 +17,7 @@ internal static class ScreenCheck
         if (_busy) return;
         if (LicenseService.NeedsActivation(cfg))
         {
-            try { ProCodeActions.Run(cfg, trial: true); }
+            try { ProCodeActions.Run(cfg, first: true); }
             catch (Exception ex) { Log.Error("check activation: " + ex.Message); }
             return;
         }
@@ -49,7 +49,7 @@ internal static class ScreenCheck
             finally { button?.SetCaptureHidden(false); }
 
             // The form opens even when no window or snapshot was found; snap is null then.
-            var form = new CheckForm(cfg, snap, toastMode: false);
+            var form = new CheckForm(cfg, snap, startWithPaste: false);
             _open = form;
             // _open is cleared only if no newer form has replaced this one.
             form.FormClosed += (_, __) => { if (ReferenceEquals(_open, form)) _open = null; };

@@ -498,7 +498,7 @@ namespace ScamCheckPro
 
         private void OpenCheck()
         {
-            OnUi(() => ScreenCheck.Start(_cfg, _checkButton, delayMsOverride: 400));
+            OnUi(() => ScreenCheck.Start(_cfg, _checkButton, settleMs: 400));
         }
 
         private void EnsureCheckButton() => OnUi(SyncCheckButton);

@@ -1,8 +1,8 @@
 #!/bin/sh
 # Starts the stand-ins for the program's servers on loopback: the help server (https), the
-# report and alert-mail endpoint (http) and the update server (https). On first use it makes a
-# self-signed certificate for localhost and adds it to the system store, which Debian's
-# ca-certificates-mono copies into Mono's store, so the program's https calls trust it.
+# report and alert-mail endpoint (http), the update server (https) and the checker (http). On
+# first use it makes a self-signed certificate for localhost and adds it to the system store,
+# which Debian's ca-certificates-mono copies into Mono's store, so the program's https calls trust it.
 # `sh stubs/start.sh stop` ends the servers it started. Everything goes under $SCP_STUBS_DIR.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
@@ -33,6 +33,7 @@ if [ ! -f "$certs/key.pem" ] || ! cmp -s "$certs/cert.pem" "$trusted"; then
 fi
 
 : "${SCP_REPORT_TOKEN:=stub-report-token}"
+: "${SCP_CHECK_TOKEN:=stub-check-token}"
 mkdir -p "$dir/update"
 cd "$dir"
 python3 "$here/help_server.py" --port "${SCP_HELP_PORT:-8443}" --data "$dir/help" \
@@ -41,9 +42,11 @@ python3 "$here/mail_server.py" --port "${SCP_MAIL_PORT:-8081}" --data "$dir/mail
   --token "$SCP_REPORT_TOKEN" >mail.log 2>&1 & echo $! >>"$pids"
 python3 "$here/update_server.py" --port "${SCP_UPDATE_PORT:-8444}" --dir "${SCP_UPDATE_DIR:-$dir/update}" \
   --cert "$certs/cert.pem" --key "$certs/key.pem" >update.log 2>&1 & echo $! >>"$pids"
+python3 "$here/checker_server.py" --port "${SCP_CHECK_PORT:-8082}" --data "$dir/checker" --token "$SCP_CHECK_TOKEN" \
+  --lat "${SCP_AREA_LAT:-0}" --lon "${SCP_AREA_LON:-0}" >checker.log 2>&1 & echo $! >>"$pids"
 
 for url in "https://localhost:${SCP_HELP_PORT:-8443}/" "http://localhost:${SCP_MAIL_PORT:-8081}/" \
-           "https://localhost:${SCP_UPDATE_PORT:-8444}/"; do
+           "https://localhost:${SCP_UPDATE_PORT:-8444}/" "http://localhost:${SCP_CHECK_PORT:-8082}/"; do
   i=0; until curl -s -o /dev/null "$url"; do i=$((i+1)); [ $i -lt 50 ] || { echo "no answer at $url" >&2; exit 1; }; sleep 0.1; done
 done
 echo "stand-ins up; data in $dir"
