@@ -50,7 +50,7 @@ internal static class ActivityText
 
         // Payment pages are checked first, so a page that both takes money and belongs to a known
         // tool is reported as the payment.
-        var pay = PaymentPages.Classify(url, title, knownScamSite: true);
+        var pay = PaymentPages.Classify(url, title, riskContext: true);
         if (pay != null)
             return (2, pay.Key switch { "giftcard" => "gift cards", "wire" => "wiring money", "crypto" => "Bitcoin or crypto", "transfer" => "sending money", _ => "a bank or credit card account" });
 

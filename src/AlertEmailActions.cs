@@ -103,7 +103,7 @@ internal static class AlertEmailActions
             yy += BrandUi.S(6);
         }
 
-        var boxHead = EmailBoxWords.BoxHead(sources.Count > 0);
+        var boxHead = EmailBoxWords.BoxHead(sources.Count > 0, false);
         using var boxHeadF = BrandFonts.BodyBold;
         var known = new Label { Text = boxHead, Font = BrandFonts.BodyBold, ForeColor = BrandColors.TextDark,
             AutoSize = false, Bounds = new Rectangle(pad, yy, w,

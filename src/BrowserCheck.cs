@@ -324,12 +324,12 @@ internal static class BrowserCheck
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // adware tail on a site's registrable name
-    private static readonly Regex SpammyHost = new(
+    internal static readonly Regex SpammyHost = new(
         @"(push|notif|allow|click|captcha|robot|verify|human|prize|winner|reward|antivirus|virus|security-?alert|cleaner|booster|updat|video-?play|stream|news\d|\d{3,})" +
         @"|\.(xyz|top|club|online|site|icu|live|buzz|click|work|fun|space|monster|cyou|rest|bar|cfd|sbs|quest|loan|win|bid|stream|download|racing|review|country|kim|men|date|party|gq|ml|cf|tk|ga)$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    private static readonly string[] Friendly =
+    internal static readonly string[] Friendly =
     {
         "google.com", "gmail.com", "youtube.com", "facebook.com", "messenger.com", "instagram.com",
         "whatsapp.com", "outlook.com", "live.com", "office.com", "microsoft.com", "teams.microsoft.com",
@@ -376,7 +376,7 @@ internal static class BrowserCheck
 
     // ---------------------------------------------------------------- pop-ups
 
-    private static string BlockNotifications(Browser b, string prefsPath, List<string> patterns)
+    internal static string BlockNotifications(Browser b, string prefsPath, List<string> patterns)
     {
         // If the browser can't be closed, its refusal is returned and the file is left untouched.
         string? refusal = BrowserRestart.EnsureClosed(b.Name, b.Process, out bool wasOpen);

@@ -689,7 +689,7 @@ internal sealed class HomeForm : Form
             rows = new() { ("Plan", "Scam Check Pro", false), ("Status", "Included with this computer. No subscription is needed.", false) };
         else
             rows = LicenseService.PlanRows(plan, AccountEmail.Load(), DateTime.UtcNow, _cfg.LicenseGraceDays)
-                                 .Select(r => (r.Label, r.Value, r.Alert)).ToList();
+                                 .Select(r => (r.Key, r.Value, r.Strong)).ToList();
 
         // "Sign in" is offered for a plan on disk that has no key yet.
         var show = plan != null && !string.IsNullOrWhiteSpace(plan.Key);
@@ -931,7 +931,7 @@ internal sealed class HomeForm : Form
         var ty = BrandUi.S(40);
         var sub = needsActivation ? "Not activated." : paused
             ? (ServiceArea.Local(_cfg) ? "Your subscription needs attention. Call " + _cfg.BusinessPhone + "." : "Your subscription needs attention.")
-            : on ? (_lastCheck is { } t ? "Last check: " + Ago(t) + "." : "Checking this computer…") : "BelleZa Scam Check Pro isn't running right now.";
+            : on ? (_lastCheck is { } last ? "Last check: " + Ago(last) + "." : "Checking this computer…") : "BelleZa Scam Check Pro isn't running right now.";
         using var f = new Font("Segoe UI", 10f);
         card.Controls.Add(Lbl(sub, f, BrandColors.TextMuted, new Rectangle(tx, ty, tw, BrandUi.S(22))));
         ty += BrandUi.S(22);

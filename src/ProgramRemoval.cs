@@ -48,15 +48,15 @@ internal static class ProgramRemoval
             try
             {
                 if (!flagged.Contains(name)) { Log.Warn("remove program refused (not flagged): " + name); continue; }
-                var entries = RemoteToolScanner.InstalledProgramsFrom().Where(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && p.Uninstall.Trim().Length > 0).ToList();
+                var entries = RemoteToolScanner.InstalledProgramsFrom().Where(p => RemoteToolScanner.Ascii(p.name).Equals(name, StringComparison.OrdinalIgnoreCase) && p.uninstall.Trim().Length > 0).ToList();
                 if (entries.Count == 0) { Log.Warn("remove program: no uninstaller for " + name); continue; }
                 // A machine-wide entry wins over per-user ones. When there is none, the check
                 // below sends the request to the per-user branch.
-                var machine = entries.FirstOrDefault(e => !e.PerUser);
-                if (machine.Uninstall != null)
+                var machine = entries.FirstOrDefault(e => !e.perUser);
+                if (machine.uninstall != null)
                 {
                     // Machine-wide entry: run the uninstall command and wait for it to finish.
-                    var psi = new ProcessStartInfo("cmd.exe", "/c \"" + FixMsi(machine.Uninstall) + "\"") { UseShellExecute = false, CreateNoWindow = true };
+                    var psi = new ProcessStartInfo("cmd.exe", "/c \"" + FixMsi(machine.uninstall) + "\"") { UseShellExecute = false, CreateNoWindow = true };
                     using var p = Process.Start(psi);
                     // The limit is ten minutes (600000 ms). A timed-out uninstall is not counted
                     // as done, but a call that started no process is.
@@ -65,7 +65,7 @@ internal static class ProgramRemoval
                 else
                 {
                     // Per-user entry: start the uninstaller as the signed-in person.
-                    if (!ShellLaunch.Open("cmd.exe", "/c \"" + FixMsi(entries[0].Uninstall) + "\"", false)) { Log.Warn("remove program: couldn't start the per-user uninstaller for " + name); continue; }
+                    if (!ShellLaunch.Open("cmd.exe", "/c \"" + FixMsi(entries[0].uninstall) + "\"", false)) { Log.Warn("remove program: couldn't start the per-user uninstaller for " + name); continue; }
                     Log.Info("remove program (per-user uninstaller, started as the person): " + name);
                 }
                 Log.Info("remove program ran: " + name);
@@ -82,7 +82,7 @@ internal static class ProgramRemoval
     /// re-read, no retrying or sleeping: the caller decides how long to wait and re-check.</summary>
     public static List<string> StillInstalled(IEnumerable<string> names)
     {
-        var now = RemoteToolScanner.InstalledPrograms().Select(p => p.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var now = RemoteToolScanner.InstalledPrograms().Select(p => RemoteToolScanner.Ascii(p.name)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         return names.Where(now.Contains).ToList();
     }
 }

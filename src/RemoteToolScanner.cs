@@ -182,7 +182,7 @@ static class RemoteToolScanner
 
     // Keeps printable ASCII, turns curly quotes and dashes into their plain forms, and drops
     // everything else.
-    private static string Ascii(string? s)
+    internal static string Ascii(string? s)
     {
         if (string.IsNullOrEmpty(s)) return "";
         var sb = new StringBuilder(s.Length);

@@ -99,13 +99,13 @@ internal static class StartupControl
                     string hiveName = key[..key.IndexOf('\\')];
                     var run = StartupScan.RunLists.FirstOrDefault(r => r.Hive == hiveName && r.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
                     // RunLists holds tuples, so when nothing matches FirstOrDefault gives default
-                    // with a null ListName.
-                    if (run.ListName != null)
+                    // with a null Approved.
+                    if (run.Approved != null)
                     {
-                        SetApproved(hiveName, run.ListName, sub, enabled: false);
+                        SetApproved(hiveName, run.Approved, sub, enabled: false);
                         // The "approved:" prefix tells TurnOn to flip StartupApproved back. It is
                         // 9 characters, which matches the [9..] slice there.
-                        rec.OldValue = "approved:" + run.ListName;
+                        rec.OldValue = "approved:" + run.Approved;
                     }
                     else
                     {
@@ -328,7 +328,7 @@ internal static class StartupControl
         if (ProcInfo.IsElevated()) return TurnOff(e);
         // Success is judged by whether the elevated copy wrote a record to the same file, not by
         // its exit code.
-        SelfProcess.RunAndWait(Environment.ProcessPath ?? "", "--startup-off " + QuoteArg(e.Id), hidden: true);
+        SelfProcess.RunAndWait(Environment.ProcessPath ?? "", "--startup-off " + QuoteArg(e.Id), true, hidden: true);
         return IsTurnedOffByUs(e.Id)
             ? "Done — “" + e.Name + "” won't start with Windows any more. You can turn it back on from this tab."
             : "It wasn't turned off (Windows' permission wasn't given).";
@@ -342,7 +342,7 @@ internal static class StartupControl
             if (!TechPin.Ask(cfg, "let a program start with Windows again")) return "Nothing was changed.";
             return TurnOn(id);
         }
-        SelfProcess.RunAndWait(Environment.ProcessPath ?? "", "--startup-on " + QuoteArg(id), hidden: true);
+        SelfProcess.RunAndWait(Environment.ProcessPath ?? "", "--startup-on " + QuoteArg(id), true, hidden: true);
         // Here success means the record is gone after the elevated copy finished.
         return !IsTurnedOffByUs(id) ? "It will start with Windows again." : "Nothing was changed.";
     }

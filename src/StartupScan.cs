@@ -112,7 +112,7 @@ internal static class StartupScan
                         found.Add(new StartupItem(DisplayName(name, ex),
                             "Turned off by Scam Check Pro — it no longer starts with Windows.",
                             Health.Unknown, true, where + (ex.Length > 0 ? ": " + ex : ""), cmd ?? "", e.Id.ToLowerInvariant(),
-                            null, e.Id, Turned: true, Source: where));
+                            null, e.Id, TurnedOff: true, Source: where));
                     }
                     // Disabled entries are never judged, whether or not they are reported.
                     continue;
