@@ -44,7 +44,9 @@ internal static class ProcInfo
         // Pids 0 to 4 are turned away without opening a handle. On Windows, 0 and 4 are the idle
         // and system processes, which have no image file.
         if (pid <= 4) return null;
-        var h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+        IntPtr h;
+        // Where kernel32 is missing (Mono on Linux) the call throws, and there is no path to give.
+        try { h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid); } catch { return null; }
         if (h == IntPtr.Zero) return null;
         try
         {

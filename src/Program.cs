@@ -274,7 +274,7 @@ internal static class Program
             var rfile = RemoteHistoryGather.Gather(rcfg, Path.Combine(
                 SelfProcess.IsAdministrator() ? Log.Dir : Log.UserDir, "remote-logs"));
             Environment.Exit(RemoteHistoryGather.WriteReport(rcfg, rfile,
-                snapshot: null, from: args.Length >= 2 ? args[1] : null) != null ? 0 : 1);
+                args.Length >= 2 ? args[1] : null) != null ? 0 : 1);
         }
 
         // Fully close a browser (every process, including background ones that keep it alive),

@@ -587,6 +587,8 @@ internal static class RemoteHistoryGather
     {
         // An empty or whitespace description falls back to the property values joined by " | ".
         try { string msg = e.FormatDescription(); if (!string.IsNullOrWhiteSpace(msg)) return msg; } catch { }
-        try { return string.Join(" | ", e.Properties.Select(p => p.Value?.ToString() ?? "")); } catch { return ""; }
+        // A loop, not a lambda: a lambda's cached delegate names EventProperty in the class shared by
+        // every lambda here, and where that type is missing (Mono) none of them would load.
+        try { var values = new List<string>(); foreach (var p in e.Properties) values.Add(p.Value?.ToString() ?? ""); return string.Join(" | ", values); } catch { return ""; }
     }
 }

@@ -205,6 +205,8 @@ internal sealed class RemoteSessionWatch : IDisposable
                 var info = Facts(pid, name);
                 // The sanctioned support tool is a note and nothing else.
                 if (info.Trusted) { support.Add(pid); continue; }
+                // A tool the technician allowed raises no warning, by name or by its file's details.
+                if (IgnoreStore.IsIgnoredTool(_ignores, name, info.Describe)) continue;
 
                 if (indicator is not null)
                 {
