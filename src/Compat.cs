@@ -144,7 +144,8 @@ namespace ScamCheckPro
     internal static class NamedPipeServerStreamAcl
     {
         public static NamedPipeServerStream Create(string name, PipeDirection direction, int maxInstances, PipeTransmissionMode mode,
-            PipeOptions options, int inBuffer, int outBuffer, PipeSecurity? security) =>
+            PipeOptions options, int inBuffer, int outBuffer, PipeSecurity? security)
+ =>
             new(name, direction, maxInstances, mode, options, inBuffer, outBuffer, security);
     }
 

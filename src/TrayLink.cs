@@ -190,16 +190,19 @@ internal sealed class TrayLink : IDisposable {
     private static NamedPipeServerStream Create() {
         // Same-user clients only, and specifically NOT a network logon: pipes
         // have no such default, and the name alone is not an ACL.
-        using var me = WindowsIdentity.GetCurrent();
-        var sec = new PipeSecurity();
-        sec.AddAccessRule(new PipeAccessRule(
-            new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
-            PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
-        // Only this user is granted access. CreateNewInstance lets this process add the later
-        // listeners with the same ACL.
-        sec.AddAccessRule(new PipeAccessRule(me.User!,
-            PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance,
-            System.Security.AccessControl.AccessControlType.Allow));
+        PipeSecurity? sec = new PipeSecurity();
+        try {
+            using var me = WindowsIdentity.GetCurrent();
+            sec.AddAccessRule(new PipeAccessRule(
+                new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
+                PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
+            // Only this user is granted access. CreateNewInstance lets this process add the later
+            // listeners with the same ACL.
+            sec.AddAccessRule(new PipeAccessRule(me.User!,
+                PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance,
+                System.Security.AccessControl.AccessControlType.Allow));
+        // Mono has no Windows accounts or pipe ACLs: its pipe keeps the platform's own access rules.
+        } catch (NotImplementedException) { sec = null; }
         // Allowing the maximum number of instances lets a new listener open while earlier
         // connections are still being served.
         return NamedPipeServerStreamAcl.Create(PipeName(), PipeDirection.InOut,
