@@ -81,6 +81,8 @@ internal static class Notice
             y = l.Bottom + BrandUi.S(10);
         }
 
+        Para(spec.Body, BrandFonts.Body, BrandColors.TextDark);
+        Para(spec.BoldBody, BrandFonts.BodyBold, BrandColors.TextDark);
         foreach (var bullet in spec.Bullets.Where(b => !string.IsNullOrWhiteSpace(b)))
         {
             card.Controls.Add(Lbl("•", BrandFonts.BodyBold, BrandColors.TextDark, pad, y, BrandUi.S(18)));
@@ -88,9 +90,7 @@ internal static class Notice
             card.Controls.Add(l);
             y = l.Bottom + BrandUi.S(4);
         }
-        if (spec.Bullets.Count > 0) y += BrandUi.S(8);
-        Para(spec.Body, BrandFonts.Body, BrandColors.TextDark);
-        Para(spec.BoldBody, BrandFonts.BodyBold, BrandColors.TextDark);
+        if (spec.Bullets.Count > 0) y += BrandUi.S(6);
         Para(spec.Phone, BrandFonts.BodyBold, BrandColors.Primary);
 
         y += BrandUi.S(6);
