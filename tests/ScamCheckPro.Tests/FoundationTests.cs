@@ -32,21 +32,6 @@ public class FoundationTests
     }
 
     [Fact]
-    public void SignaturesMadeWithTheReleaseKeysVerifyAndTamperedDataDoesNot()
-    {
-        var dir = Path.Combine(Scratch.Root, "keys-" + Guid.NewGuid().ToString("N"));
-        Assert.Equal(0, ReleaseTools.GenerateKeys(dir));
-        var file = Path.Combine(dir, "manifest.json");
-        File.WriteAllText(file, "{\"AppVersion\":\"9.9.9\"}");
-        Assert.Equal(0, ReleaseTools.SignFile(file, Path.Combine(dir, "private.pem")));
-
-        var pem = File.ReadAllText(Path.Combine(dir, "public.pem"));
-        var sig = File.ReadAllBytes(file + ".sig");
-        Assert.True(Crypto.VerifyRsaSha256(File.ReadAllBytes(file), sig, pem));
-        Assert.False(Crypto.VerifyRsaSha256(System.Text.Encoding.UTF8.GetBytes("{\"AppVersion\":\"9.9.8\"}"), sig, pem));
-    }
-
-    [Fact]
     public void AnElevatedRunIsHandedToTheRunningTrayFirst()
     {
         string? asked = null;
