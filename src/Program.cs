@@ -345,7 +345,8 @@ internal static class Program
         // here, starting or opening the tray app. initiallyOwned is true, and "first" is false
         // only when another process already holds the name.
         var mutex = new Mutex(true, MutexName, out bool first);
-        if (!first)
+        // Where a named mutex is not shared between processes (Mono), the running tray's link answers.
+        if (!first || SelfProcess.TrayRunning())
         {
             // Protection is already running: open the home window instead.
             mutex.Dispose();
