@@ -120,3 +120,43 @@ public class ProgramTests
         once.Start();
     }
 }
+
+public class InstallWatchTests
+{
+    [Fact]
+    public void ABlockedToolsInstallerIsRecognisedAndOthersAreNot()
+    {
+        var cfg = AppConfig.Load();
+        var none = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        Assert.Equal("AnyDesk", InstallWatch.ToolOf(cfg, none, "/x/AnyDesk_Setup (1).exe"));
+        Assert.Equal("TeamViewer", InstallWatch.ToolOf(cfg, none, "/x/TeamViewer_Setup_x64.msi"));
+        Assert.Null(InstallWatch.ToolOf(cfg, none, "/x/holiday-photos.zip"));
+        Assert.Null(InstallWatch.ToolOf(cfg, none, "/x/AnyDesk-notes.txt"));   // not an installer
+        Assert.Null(InstallWatch.ToolOf(cfg, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "anydesk" }, "/x/AnyDesk.exe"));
+    }
+
+    [Fact]
+    public void AnInstallerDroppedIntoDownloadsRaisesTheWarning()
+    {
+        var downloads = KnownFolders.Downloads();
+        Directory.CreateDirectory(downloads);
+        using var ui = new Form();
+        _ = ui.Handle;
+        using var watch = new InstallWatch(AppConfig.Load(), ui);
+        File.WriteAllText(Path.Combine(downloads, "anydesk-" + Guid.NewGuid().ToString("N")[..6] + ".exe"), "MZ");
+        Form? warning = null;
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (warning == null && DateTime.UtcNow < until)
+        {
+            Application.DoEvents();
+            Thread.Sleep(50);
+            warning = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.EndsWith("Risky program downloaded"));
+        }
+        Assert.NotNull(warning);
+        Assert.Contains(All(warning!).OfType<Label>(), l => l.Text == "This is the installer for AnyDesk");
+        warning!.Close();
+    }
+
+    private static IEnumerable<Control> All(Control c) =>
+        c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+}
