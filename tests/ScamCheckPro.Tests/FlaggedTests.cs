@@ -153,15 +153,16 @@ public class FlaggedTests
         var cfg = AppConfig.Load();
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Repo, "stubs", "bin")) + ":" + path);
-        Program("scp-test-anydesk", "AnyDesk™");
-        var key = Directory.GetDirectories(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!, "scp-test-anydesk", SearchOption.AllDirectories).Single();
+        Program("scp-test-splashtop", "Splashtop™ Streamer");
+        IgnoreStore.Disallow(["splashtop"]);
+        var key = Directory.GetDirectories(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!, "scp-test-splashtop", SearchOption.AllDirectories).Single();
         // The stand-in uninstaller takes the entry off, as a real one does.
-        using (var k = Registry.LocalMachine.CreateSubKey(Uninstall + "scp-test-anydesk"))
+        using (var k = Registry.LocalMachine.CreateSubKey(Uninstall + "scp-test-splashtop"))
             k.SetValue("UninstallString", "rm -r '" + key + "'");
         try
         {
-            var names = Row(cfg, "AnyDesk").Programs!;
-            Assert.Equal(new[] { "AnyDesk" }, names);
+            var names = Row(cfg, "Splashtop").Programs!;
+            Assert.Equal(new[] { "Splashtop Streamer" }, names);
             Assert.Equal(names, ProgramRemoval.StillInstalled(names));
 
             Assert.Equal(names, ProgramRemoval.RemoveFlagged(cfg, names));
@@ -170,7 +171,7 @@ public class FlaggedTests
         finally
         {
             Environment.SetEnvironmentVariable("PATH", path);
-            Registry.LocalMachine.DeleteSubKeyTree(Uninstall + "scp-test-anydesk", false);
+            Registry.LocalMachine.DeleteSubKeyTree(Uninstall + "scp-test-splashtop", false);
         }
     }
 
