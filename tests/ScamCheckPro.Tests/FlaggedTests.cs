@@ -133,7 +133,8 @@ public class FlaggedTests
         Directory.CreateDirectory(dir);
         var file = Path.Combine(dir, "rustdesk-1.2.3-x86_64.exe");
         File.WriteAllText(file, "MZ");
-        File.WriteAllText(Path.Combine(dir, "holiday.jpg"), "");
+        var photo = Path.Combine(dir, "holiday.jpg");
+        File.WriteAllText(photo, "");
         try
         {
             var rows = FlaggedApps.Collect(cfg).Where(f => FlagGroups.Of(f.Kind) == FlagGroups.Files).ToList();
@@ -144,7 +145,7 @@ public class FlaggedTests
             row.Fix!();
             Assert.False(File.Exists(file));
         }
-        finally { File.Delete(file); }
+        finally { File.Delete(file); File.Delete(photo); }
     }
 
     [Fact]
