@@ -133,7 +133,8 @@ public class FlaggedTests
         Directory.CreateDirectory(dir);
         var file = Path.Combine(dir, "rustdesk-1.2.3-x86_64.exe");
         File.WriteAllText(file, "MZ");
-        File.WriteAllText(Path.Combine(dir, "holiday.jpg"), "");
+        var photo = Path.Combine(dir, "holiday.jpg");
+        File.WriteAllText(photo, "");
         try
         {
             var rows = FlaggedApps.Collect(cfg).Where(f => FlagGroups.Of(f.Kind) == FlagGroups.Files).ToList();
@@ -144,7 +145,7 @@ public class FlaggedTests
             row.Fix!();
             Assert.False(File.Exists(file));
         }
-        finally { File.Delete(file); }
+        finally { File.Delete(file); File.Delete(photo); }
     }
 
     [Fact]
@@ -153,15 +154,16 @@ public class FlaggedTests
         var cfg = AppConfig.Load();
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(Repo, "stubs", "bin")) + ":" + path);
-        Program("scp-test-anydesk", "AnyDesk™");
-        var key = Directory.GetDirectories(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!, "scp-test-anydesk", SearchOption.AllDirectories).Single();
+        Program("scp-test-splashtop", "Splashtop™ Streamer");
+        IgnoreStore.Disallow(["splashtop"]);
+        var key = Directory.GetDirectories(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!, "scp-test-splashtop", SearchOption.AllDirectories).Single();
         // The stand-in uninstaller takes the entry off, as a real one does.
-        using (var k = Registry.LocalMachine.CreateSubKey(Uninstall + "scp-test-anydesk"))
+        using (var k = Registry.LocalMachine.CreateSubKey(Uninstall + "scp-test-splashtop"))
             k.SetValue("UninstallString", "rm -r '" + key + "'");
         try
         {
-            var names = Row(cfg, "AnyDesk").Programs!;
-            Assert.Equal(new[] { "AnyDesk" }, names);
+            var names = Row(cfg, "Splashtop").Programs!;
+            Assert.Equal(new[] { "Splashtop Streamer" }, names);
             Assert.Equal(names, ProgramRemoval.StillInstalled(names));
 
             Assert.Equal(names, ProgramRemoval.RemoveFlagged(cfg, names));
@@ -170,7 +172,7 @@ public class FlaggedTests
         finally
         {
             Environment.SetEnvironmentVariable("PATH", path);
-            Registry.LocalMachine.DeleteSubKeyTree(Uninstall + "scp-test-anydesk", false);
+            Registry.LocalMachine.DeleteSubKeyTree(Uninstall + "scp-test-splashtop", false);
         }
     }
 
