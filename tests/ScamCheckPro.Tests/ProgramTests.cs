@@ -142,8 +142,10 @@ public class InstallWatchTests
         Directory.CreateDirectory(downloads);
         using var ui = new Form();
         _ = ui.Handle;
+        IgnoreStore.Disallow(new[] { "anydesk" });
         using var watch = new InstallWatch(AppConfig.Load(), ui);
-        File.WriteAllText(Path.Combine(downloads, "anydesk-" + Guid.NewGuid().ToString("N")[..6] + ".exe"), "MZ");
+        var file = Path.Combine(downloads, "anydesk-" + Guid.NewGuid().ToString("N")[..6] + ".exe");
+        File.WriteAllText(file, "MZ");
         Form? warning = null;
         var until = DateTime.UtcNow.AddSeconds(20);
         while (warning == null && DateTime.UtcNow < until)
@@ -153,6 +155,7 @@ public class InstallWatchTests
             warning = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.EndsWith("Risky program downloaded"));
         }
         Assert.NotNull(warning);
+        File.Delete(file);
         Assert.Contains(All(warning!).OfType<Label>(), l => l.Text == "This is the installer for AnyDesk");
         warning!.Close();
     }

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 
 // The tests share the program's data folders, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("ScamCheckPro.Tests.TrayFirst", "ScamCheckPro.Tests")]
 
 namespace ScamCheckPro.Tests;
 
@@ -26,4 +27,14 @@ internal static class Scratch
             Environment.SetEnvironmentVariable(name, dir);
         }
     }
+}
+
+/// <summary>
+/// The tray test runs first: under Mono, a tray started after other windows' message loops have
+/// run on other threads may never leave its own loop.
+/// </summary>
+public sealed class TrayFirst : ITestCollectionOrderer
+{
+    public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName.Contains(nameof(ProgramTests)) ? 0 : 1);
 }
