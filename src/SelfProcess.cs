@@ -19,6 +19,11 @@ internal static class SelfProcess
         {
             using var pipe = new NamedPipeClientStream(".", TrayLink.PipeName(), PipeDirection.InOut);
             pipe.Connect(300);
+            // An empty frame, which the link refuses with a one-line answer: read it so that the
+            // link's side of the call ends normally.
+            pipe.Write(new[] { (byte)'\n' }, 0, 1);
+            pipe.Flush();
+            Task.Run(() => pipe.ReadByte()).Wait(1000);
             return true;
         }
         catch { return false; }
