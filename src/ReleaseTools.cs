@@ -336,7 +336,8 @@ internal static class ReleaseTools
             // Nothing is generated when a private key exists. A new pair would no longer match the
             // public key already pasted into config.json.
             if (File.Exists(priv)) { Note(folder, "private.pem already exists — not replacing it."); return 2; }
-            using var rsa = RSA.Create(3072);
+            // RSA.Create(3072) gives a 1024-bit key under Mono; the provider takes the size as asked.
+            using var rsa = new RSACryptoServiceProvider(3072);
             File.WriteAllText(priv, rsa.ExportPkcs8PrivateKeyPem());
             var pub = rsa.ExportSubjectPublicKeyInfoPem();
             File.WriteAllText(Path.Combine(folder, "public.pem"), pub);

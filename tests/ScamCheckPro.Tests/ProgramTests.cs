@@ -47,6 +47,11 @@ public class ProgramTests
         Assert.Equal(0, Run("--sign-file", file, Path.Combine(dir, "private.pem")));
 
         var pem = File.ReadAllText(Path.Combine(dir, "public.pem"));
+        using (var rsa = System.Security.Cryptography.RSA.Create())
+        {
+            rsa.ImportFromPem(pem.AsSpan());
+            Assert.Equal(3072, rsa.KeySize);
+        }
         var sig = File.ReadAllBytes(file + ".sig");
         Assert.True(Crypto.VerifyRsaSha256(File.ReadAllBytes(file), sig, pem));
         Assert.False(Crypto.VerifyRsaSha256(System.Text.Encoding.UTF8.GetBytes("{\"AppVersion\":\"9.9.8\"}"), sig, pem));
