@@ -16,7 +16,10 @@ namespace ScamCheckPro
 
         extension(Environment)
         {
-            public static int ProcessId => Process.GetCurrentProcess().Id;
+            public static int ProcessId
+            {
+                get { using var p = Process.GetCurrentProcess(); return p.Id; }
+            }
 
             /// <summary>This program's exe. Under Mono the process itself is the mono runtime, so the entry assembly names it.</summary>
             public static string? ProcessPath

@@ -201,8 +201,10 @@ internal sealed class TrayLink : IDisposable {
             sec.AddAccessRule(new PipeAccessRule(me.User!,
                 PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance,
                 System.Security.AccessControl.AccessControlType.Allow));
-        // Mono has no Windows accounts or pipe ACLs: its pipe keeps the platform's own access rules.
-        } catch (NotImplementedException) { sec = null; }
+        } catch (NotImplementedException) {
+            // Mono has no Windows accounts or pipe ACLs: its pipe keeps the platform's own access rules.
+            sec = null;
+        }
         // Allowing the maximum number of instances lets a new listener open while earlier
         // connections are still being served.
         return NamedPipeServerStreamAcl.Create(PipeName(), PipeDirection.InOut,
