@@ -436,6 +436,8 @@ internal static class Program
             {
                 if (IsAdministrator())
                 {
+                    // As the tray asks: turning a protection off needs the PIN, the button is exempt.
+                    if (!on && key != "button" && !TechPin.Ask(cfg, "turn off a protection")) return false;
                     bool ok = ProtectionSettings.Save(key, on);
                     if (ok && on && key == "button") FloatingCheckButton.ClearHidden();
                     return ok;
@@ -685,8 +687,8 @@ internal static class Program
     {
         try
         {
-            string a = Path.Combine(staging, "ScamCheckPro.dll"), b = Path.Combine(install, "ScamCheckPro.dll");
-            // A missing DLL on either side counts as a match.
+            string a = Path.Combine(staging, "ScamCheckPro.exe"), b = Path.Combine(install, "ScamCheckPro.exe");
+            // A missing program file on either side counts as a match.
             if (!File.Exists(a) || !File.Exists(b)) return true;   // nothing to compare against
             return FileVersionInfo.GetVersionInfo(a).FileVersion == FileVersionInfo.GetVersionInfo(b).FileVersion;
         }

@@ -36,15 +36,13 @@ internal static class UpdateSelfTest
     }
 
     /// <summary>
-    /// The exe host, the main assembly and the two .NET startup files. Without any one of them the
-    /// staged copy can't start.
+    /// The program itself and its .config file, which names the .NET Framework it runs on and its
+    /// assembly redirects. Without either one the staged copy can't start.
     /// </summary>
     private static readonly string[] Needed =
     {
         "ScamCheckPro.exe",
-        "ScamCheckPro.dll",
-        "ScamCheckPro.runtimeconfig.json",
-        "ScamCheckPro.deps.json",
+        "ScamCheckPro.exe.config",
     };
 
     /// <summary>

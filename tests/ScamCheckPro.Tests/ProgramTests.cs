@@ -31,9 +31,30 @@ public class ProgramTests
     }
 
     [Fact]
-    public void UpdateSelfTestAnswers42()
+    public void AStagedCopyOfTheBuildPassesItsTestRunAndOneWithoutItsExeIsRefused()
     {
-        Assert.Equal(42, Run("--update-selftest"));
+        var staged = Path.GetDirectoryName(App.Value)!;
+        Assert.True(UpdateSelfTest.Runs(staged, out var why), why);
+        var files = Directory.GetFiles(staged).Select(Path.GetFileName).Where(n => n != "ScamCheckPro.exe").ToList();
+        Assert.Equal(new[] { "ScamCheckPro.exe" }, UpdateSelfTest.Missing(files.Contains));
+    }
+
+    [Fact]
+    public void ApplySettingsTakesRealSettingsIntoTheShippedConfigAndSkipsAMisspeltOne()
+    {
+        var project = Path.Combine(Scratch.Root, "project-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(project);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "config.json"), Path.Combine(project, "config.json"));
+        File.WriteAllText(Path.Combine(project, ReleaseTools.MySettingsFile),
+            "{\"App\": {\"ReportUrl\": \"http://localhost:8081/report\", \"HelpServerUrl\": \"https://localhost:8443\", \"ReprotToken\": \"x\"}}");
+        var output = Path.Combine(project, "out.json");
+        Assert.Equal(0, Run("--apply-settings", project, output));
+        var cfg = JsonNode.Parse(File.ReadAllText(output))!;
+        Assert.Equal("http://localhost:8081/report", (string?)cfg["ReportUrl"]);
+        Assert.Equal("https://localhost:8443", (string?)cfg["HelpServerUrl"]);
+        Assert.Null(cfg["ReprotToken"]);
+        var skipped = File.ReadAllLines(Path.Combine(project, ReleaseTools.ResultFile)).Where(l => l.Contains("check the spelling"));
+        Assert.Contains("\"ReprotToken\"", Assert.Single(skipped));
     }
 
     [Fact]
