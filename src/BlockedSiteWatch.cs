@@ -66,9 +66,9 @@ internal sealed class BlockedSiteWatch : System.IDisposable
                 _titles[fg] = title;
             }
 
-            // Only one URL read runs at a time. A tick that arrives mid-read is skipped, and the
-            // finally below clears _busy.
-            if (Interlocked.Exchange(ref _busy, 1) == 1) return;
+            // Only one URL read runs at a time. A tick that arrives mid-read forgets the title, so
+            // a later tick reads it, and the finally below clears _busy.
+            if (Interlocked.Exchange(ref _busy, 1) == 1) { lock (_titles) _titles.Remove(fg); return; }
             Task.Run(() =>
             {
                 try
