@@ -12,6 +12,9 @@ namespace ScamCheckPro
     /// </summary>
     internal static class BrowserRestart
     {
+        // Paths looked up while a browser was still running, kept so it can be opened again after it is closed.
+        private static readonly System.Collections.Generic.Dictionary<string, string> knownExe = new();
+
         internal static string Question(string browser)
         {
             return "To finish turning this extension off, " + browser + " needs to close and open again.\n\n"
@@ -196,6 +199,13 @@ namespace ScamCheckPro
             // refusal leaves it false.
             reopen = withWindows > 0;
 
+            // The path is looked up while the browser is still running, so ReopenAfter can find it.
+            if (reopen)
+            {
+                string? found = ShellLaunch.BrowserExe(process);
+                if (found != null) lock (knownExe) knownExe[process] = found;
+            }
+
             // Only a browser with windows gets the polite wait.
             int left = CloseCompletely(process, withWindows > 0 ? 5000 : 0);
             if (left != 0) return StillOpen(browserName, left);
@@ -213,6 +223,7 @@ namespace ScamCheckPro
                 // A missing path or a failed launch is not reported to the caller. Only exceptions
                 // are logged.
                 string? exe = ShellLaunch.BrowserExe(process);
+                if (exe == null) lock (knownExe) { if (knownExe.TryGetValue(process, out var saved)) exe = saved; }
                 if (exe != null) ShellLaunch.Open(exe, "--restore-last-session", preferNoShellRoute: false);
             }
             catch (System.Exception ex) { Log.Error("browser reopen: " + ex.Message); }
