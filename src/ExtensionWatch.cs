@@ -47,6 +47,7 @@ internal sealed class ExtensionWatch(AppConfig cfg, Action<string, string> onBlo
 
     private void Tick()
     {
+        if (!_cfg.EnableExtensionAutoBlock) return;
         if (Interlocked.Exchange(ref _busy, 1) == 1) return;
         try
         {
