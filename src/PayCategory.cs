@@ -34,7 +34,7 @@ internal static class PaymentPages
         @"(^|\.)(coinbase|crypto|binance|kraken|gemini|bitcoindepot|coinatmradar|coinflip|athenabitcoin|libertyx" +
         @"|bitstop|coinme|blockchain|strike|bitpay|paxful|moonpay)\.(com|us|co|tech|me|io)$", O);
     private static readonly Regex CryptoTextRx = new(@"bitcoin\s?atm|buy\s?(bitcoin|crypto|btc|ethereum|usdt)|send\s?(bitcoin|btc|crypto)|crypto\s?wallet|btc\s?address", O);
-    private static readonly Regex TransferRx = new(@"(^|\.)(zellepay|venmo|cash\.app|paypal)\.|\bzelle\b|send\s?money|transfer\s?(money|funds)|pay\s?(a\s?)?person", O);
+    private static readonly Regex TransferRx = new(@"(^|[./])(zellepay|venmo|cash\.app|paypal)([./:?#\s]|$)|\bzelle\b|send\s?money|transfer\s?(money|funds)|pay\s?(a\s?)?person", O);
     private static readonly Regex BankHostRx = new(
         @"(^|\.)(chase|bankofamerica|wellsfargo|usbank|pnc|53|fifththird|huntington|key|keybank|citi|citibank|capitalone|ally" +
         @"|navyfederal|wpcu|dayair|discover|schwab|fidelity|vanguard|tdbank|truist|regions|usaa|americanexpress|synchrony|sofi" +

@@ -278,6 +278,14 @@ public class CheckTests
         Assert.Equal(new[] { command, command }, copied.Take(2));
     }
 
+    [Fact]
+    public void APaymentAppsAddressIsAMoneyTransferPageOnlyWhileAnAttackMayBeUnderWay()
+    {
+        Assert.Same(PaymentPages.Transfer, PaymentPages.Classify("https://venmo.com/u/someone", "Venmo", riskContext: true));
+        Assert.Same(PaymentPages.Transfer, PaymentPages.Classify("https://cash.app/$someone", "", riskContext: true));
+        Assert.Null(PaymentPages.Classify("https://venmo.com/u/someone", "Venmo", riskContext: false));
+    }
+
     /// <summary>Copies text the way a browser does: with an HTML part that names the page.</summary>
     static void Copy(string text, string page)
     {
