@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Microsoft.Win32;
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -184,9 +185,10 @@ internal static class ProtectiveDns
         // No output (netsh failed or didn't start) counts as DHCP with no servers, so Restore
         // would set automatic DNS for this adapter.
         if (text.Length == 0) return (true, servers);
-        // This matches the English phrase only. Any other output goes on to the address scan
-        // below.
-        var dhcp = text.Contains("through DHCP", StringComparison.OrdinalIgnoreCase);
+        // The adapter's registry entry decides when it can be read. Otherwise only the English
+        // phrase is matched, and any other output goes on to the address scan below.
+        var isStatic = StaticDnsInRegistry(family, adapter);
+        var dhcp = isStatic.HasValue ? !isStatic.Value : text.Contains("through DHCP", StringComparison.OrdinalIgnoreCase);
         if (!dhcp)
         {
             foreach (Match m in Regex.Matches(text, @"(\d{1,3}(?:\.\d{1,3}){3})|([0-9A-Fa-f:]{2,}:[0-9A-Fa-f:]+)"))
@@ -198,6 +200,21 @@ internal static class ProtectiveDns
             if (servers.Count == 0) dhcp = true;
         }
         return (dhcp, servers);
+    }
+
+    /// <summary>True when the adapter has DNS servers set by hand, false when it gets them automatically, null when unknown.</summary>
+    private static bool? StaticDnsInRegistry(string family, string adapter)
+    {
+        try
+        {
+            var nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.Name.Equals(adapter, StringComparison.OrdinalIgnoreCase));
+            if (nic == null) return null;
+            var svc = family == "ipv6" ? "Tcpip6" : "Tcpip";
+            using var k = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{svc}\Parameters\Interfaces\{nic.Id}");
+            if (k == null) return null;
+            return !string.IsNullOrWhiteSpace(k.GetValue("NameServer") as string);
+        }
+        catch { return null; }
     }
 
     private static void Netsh(string args)
