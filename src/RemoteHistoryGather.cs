@@ -550,12 +550,12 @@ internal static class RemoteHistoryGather
 
     // ── event-log access ──────────────────────────────────────────────
 
-    internal static string Since(TimeSpan back) => "TimeCreated[@SystemTime>='" + (DateTime.UtcNow - back).ToString("yyyy-MM-ddTHH:mm:ss.000Z") + "']";
+    internal static string Since(TimeSpan back) => "TimeCreated[@SystemTime>='" + (DateTime.UtcNow - back).ToString("yyyy-MM-ddTHH:mm:ss.000Z", System.Globalization.CultureInfo.InvariantCulture) + "']";
     /// <summary>
     /// The given time is converted to UTC before formatting, so local and UTC inputs give the same
     /// filter.
     /// </summary>
-    internal static string SinceUtc(DateTime utc) => "TimeCreated[@SystemTime>='" + utc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.000Z") + "']";
+    internal static string SinceUtc(DateTime utc) => "TimeCreated[@SystemTime>='" + utc.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.000Z", System.Globalization.CultureInfo.InvariantCulture) + "']";
 
     /// Every event in a channel matching an XPath filter, newest first.
     internal static IEnumerable<(EventRecord Rec, DateTime T)> Query(string channel, string xpath, int max)
