@@ -202,13 +202,11 @@ internal static class SiteFactsService
     /// <summary>Tranco (the world's real popularity ranking) — most recent day's rank, or null.</summary>
     private static int? TrancoRank(string reg)
     {
-        try
-        {
-            using var resp = Http.GetAsync("https://tranco-list.eu/api/ranks/domain/" + reg).GetAwaiter().GetResult();
-            if (!resp.IsSuccessStatusCode) return null;
-            return ParseTrancoRank(resp.Content.ReadAsStringAsync().GetAwaiter().GetResult());
-        }
-        catch { return null; }
+        // A server error or a timeout throws, so the lookup counts as unfinished and is not cached.
+        using var resp = Http.GetAsync("https://tranco-list.eu/api/ranks/domain/" + reg).GetAwaiter().GetResult();
+        if ((int)resp.StatusCode >= 500) resp.EnsureSuccessStatusCode();
+        if (!resp.IsSuccessStatusCode) return null;
+        return ParseTrancoRank(resp.Content.ReadAsStringAsync().GetAwaiter().GetResult());
     }
 
     internal static int? ParseTrancoRank(string? json)
