@@ -46,7 +46,13 @@ internal static class StartupControl
                 if (File.Exists(FilePath))
                     return JsonSerializer.Deserialize<List<OffRecord>>(File.ReadAllText(FilePath)) ?? new();
             }
-            catch (Exception ex) { Log.Error("startup-off load: " + ex.Message); }
+            catch (Exception ex)
+            {
+                Log.Error("startup-off load: " + ex.Message);
+                // Keep a copy of the unreadable file so a later save doesn't lose its records.
+                try { File.Copy(FilePath, FilePath + ".bad", true); }
+                catch (Exception ex2) { Log.Error("startup-off keep copy: " + ex2.Message); }
+            }
         return new List<OffRecord>();
     }
 
