@@ -138,9 +138,9 @@ internal static class StartupScan
 
                 string disp = DisplayName(name, exe);
                 // The dedupe key is the resolved program path, or the whole command when no path
-                // was found. A later entry for the same program from another source is dropped,
-                // even if its wording differs.
-                string key = (exe.Length > 0 ? exe : cmd).ToLowerInvariant();
+                // was found or the program is a script host. A later entry for the same program
+                // from another source is dropped, even if its wording differs.
+                string key = (exe.Length > 0 && !ScriptHosts.Contains(Path.GetFileNameWithoutExtension(exe)) ? exe : cmd).ToLowerInvariant();
                 if (!seen.Add(key)) continue;   // same program as an entry we already listed
 
                 // Blocked tools are matched against the ignore list by tool name and keyword.
@@ -709,7 +709,8 @@ internal static class StartupScan
 
     private static string WindowsDir => System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
 
-    private static bool IsWindowsFile(string path) => ProcInfo.IsUnder(path, WindowsDir);
+    private static bool IsWindowsFile(string path) => ProcInfo.IsUnder(path, WindowsDir)
+        && !ProcInfo.IsUnder(path, Path.Combine(WindowsDir, "Temp"));
 
     /// <summary>
     /// The substring checks also catch Temp and Downloads folders of other user profiles, not just
