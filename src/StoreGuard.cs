@@ -227,14 +227,15 @@ internal sealed class StoreGuard : IDisposable
               RedirectStandardOutput = true, RedirectStandardError = true };
             using var proc = Process.Start(psi);
             if (proc == null) return "";
-            string output = proc.StandardOutput.ReadToEnd();
+            var outputTask = proc.StandardOutput.ReadToEndAsync();
+            _ = proc.StandardError.ReadToEndAsync();
             // On timeout the process tree is killed and whatever output was read is still
             // returned.
             if (!proc.WaitForExit(timeoutMs))
             {
                 try { proc.Kill(entireProcessTree: true); } catch { }
             }
-            return output;
+            return outputTask.GetAwaiter().GetResult();
         }
         catch (Exception ex) { Log.Error("powershell: " + ex.Message); return ""; }
     }
