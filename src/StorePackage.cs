@@ -63,7 +63,8 @@ internal static class StorePackage
 
     /// <summary>
     /// Whether the file really is where it claims to be: a package file must lie under
-    /// Program Files\WindowsApps, and an alias must be a reparse point.
+    /// Program Files\WindowsApps, and an alias must be a reparse point under this user's
+    /// AppData\Local\Microsoft\WindowsApps.
     /// </summary>
     public static bool Genuine(string path, Info info)
     {
@@ -77,6 +78,10 @@ internal static class StorePackage
 
             if (!info.Alias)
                 return full.StartsWith(store, StringComparison.OrdinalIgnoreCase);
+
+            string aliases = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "Microsoft", "WindowsApps") + "\\";
+            if (!full.StartsWith(aliases, StringComparison.OrdinalIgnoreCase)) return false;
 
             // An alias must be a reparse point, so a plain copied file does not pass.
             var attrs = File.GetAttributes(full);
