@@ -60,9 +60,11 @@ internal sealed class TamperWatch : IDisposable
                 foreach (var u in now.Users.Where(u => !_base.Users.Contains(u)))
                     changes.Add(("A new account “" + u + "” was added to this computer",
                         "Scammers sometimes create a hidden account so they can get back in later. If you didn't add it, " + ServiceArea.CallUsShort(_cfg) + ".", null, null));
-                foreach (var a in now.Admins.Where(a => !_base.Admins.Contains(a)))
-                    changes.Add(("“" + a + "” was given full control of this computer",
-                        "This account can now change anything on the computer. If you didn't do this, " + ServiceArea.CallUsShort(_cfg) + ".", null, null));
+                // A failed members query, now or in the baseline, is not compared.
+                if (!now.AdminsFailed && !_base.AdminsFailed)
+                    foreach (var a in now.Admins.Where(a => !_base.Admins.Contains(a)))
+                        changes.Add(("“" + a + "” was given full control of this computer",
+                            "This account can now change anything on the computer. If you didn't do this, " + ServiceArea.CallUsShort(_cfg) + ".", null, null));
             }
             if (!_base.RdpOn && now.RdpOn)
                 changes.Add(("Windows Remote Desktop was just turned on",
@@ -79,7 +81,8 @@ internal sealed class TamperWatch : IDisposable
                     "Web traffic is now being sent through another computer (" + now.Proxy + "). Malware does this to spy on banking and passwords.",
                     "Undo this change", ClearProxy));
             // The hosts file is how a hijacked copy of a real site sneaks in.
-            var newHosts = now.HostsLines.Where(l => !_base.HostsLines.Contains(l)).ToList();
+            var newHosts = now.HostsFailed || _base.HostsFailed ? new List<string>()
+                : now.HostsLines.Where(l => !_base.HostsLines.Contains(l)).ToList();
             if (newHosts.Count > 0)
                 changes.Add(("Your computer's website address book was changed",
                     "New entries can send a real website's address (like your bank's) to a fake one:\n" + string.Join("\n", newHosts.Take(5)),
@@ -99,14 +102,16 @@ internal sealed class TamperWatch : IDisposable
             }
             // The baseline is replaced on every tick, so each change is reported once. The next
             // tick compares against the changed state. The user lists are only replaced on full
-            // passes.
+            // passes, and a failed read of the admins or the hosts file keeps the earlier list.
             _base = new Snapshot
             {
                 AntivirusOn = now.AntivirusOn ?? _base.AntivirusOn,
                 Users = full ? now.Users : _base.Users,
-                Admins = full ? now.Admins : _base.Admins,
+                Admins = full && !now.AdminsFailed ? now.Admins : _base.Admins,
+                AdminsFailed = full ? now.AdminsFailed && _base.AdminsFailed : _base.AdminsFailed,
                 RdpOn = now.RdpOn, UacOn = now.UacOn, Proxy = now.Proxy,
-                HostsLines = now.HostsLines,
+                HostsLines = now.HostsFailed ? _base.HostsLines : now.HostsLines,
+                HostsFailed = now.HostsFailed && _base.HostsFailed,
                 OurIfeo = Math.Max(now.OurIfeo, _base.OurIfeo),
             };
             if (changes.Count > 0)
@@ -138,6 +143,7 @@ internal sealed class TamperWatch : IDisposable
         public int OurIfeo;
         public string Proxy = "";
         public HashSet<string> HostsLines = new(StringComparer.OrdinalIgnoreCase);
+        public bool AdminsFailed, HostsFailed;
     }
 
     private Snapshot Take(bool full)
@@ -186,7 +192,7 @@ internal sealed class TamperWatch : IDisposable
                         s.Admins.Add(mo["Name"]?.ToString() ?? "");
                 }
             }
-            catch { }
+            catch { s.AdminsFailed = true; }
         }
         else if (_base != null)
         {
@@ -235,7 +241,7 @@ internal sealed class TamperWatch : IDisposable
                 }
             }
         }
-        catch { }
+        catch { s.HostsFailed = true; }
         try
         {
             using var ifeo = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options");
