@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.IO.Pipes;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
@@ -47,6 +48,11 @@ namespace ScamCheckPro
             if (((int)options & 2) != 0) parts = parts.Select(p => p.Trim());
             if ((options & StringSplitOptions.RemoveEmptyEntries) != 0) parts = parts.Where(p => p.Length > 0);
             return parts.ToArray();
+        }
+
+        extension(PipeOptions)
+        {
+            public static PipeOptions FirstPipeInstance => (PipeOptions)0x80000;
         }
 
         extension(CompressionLevel)
@@ -146,10 +152,37 @@ namespace ScamCheckPro
 
     internal static class NamedPipeServerStreamAcl
     {
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern Microsoft.Win32.SafeHandles.SafePipeHandle CreateNamedPipe(string name, int openMode, int pipeMode,
+            int maxInstances, int outBuffer, int inBuffer, int timeout, ref SecurityAttributes attributes);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct SecurityAttributes { public int Length; public IntPtr Descriptor; public int Inherit; }
+
         public static NamedPipeServerStream Create(string name, PipeDirection direction, int maxInstances, PipeTransmissionMode mode,
             PipeOptions options, int inBuffer, int outBuffer, PipeSecurity? security)
- =>
-            new(name, direction, maxInstances, mode, options, inBuffer, outBuffer, security);
+        {
+            // net48's constructor refuses FirstPipeInstance, so such a pipe is made by CreateNamedPipe itself, as newer .NET does.
+            if ((options & PipeOptions.FirstPipeInstance) != 0)
+            {
+                options &= ~PipeOptions.FirstPipeInstance;
+                var sa = new SecurityAttributes { Length = Marshal.SizeOf<SecurityAttributes>() };
+                var descriptor = security == null ? default : GCHandle.Alloc(security.GetSecurityDescriptorBinaryForm(), GCHandleType.Pinned);
+                try
+                {
+                    if (descriptor.IsAllocated) sa.Descriptor = descriptor.AddrOfPinnedObject();
+                    var handle = CreateNamedPipe(@"\\.\pipe\" + name, (int)direction | (int)options | (int)PipeOptions.FirstPipeInstance,
+                        (int)mode << 2 | (int)mode << 1, maxInstances < 0 ? 255 : maxInstances, outBuffer, inBuffer, 0, ref sa);
+                    if (handle.IsInvalid) throw new IOException(new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()).Message);
+                    return new NamedPipeServerStream(direction, (options & PipeOptions.Asynchronous) != 0, false, handle);
+                }
+                // Where kernel32 or its CreateNamedPipe is missing (Mono on Linux) the pipe is made as before,
+                // without the flag.
+                catch (TypeLoadException) { }
+                finally { if (descriptor.IsAllocated) descriptor.Free(); }
+            }
+            return new(name, direction, maxInstances, mode, options, inBuffer, outBuffer, security);
+        }
     }
 
     /// <summary>PEM and the DER shapes of RSA keys (PKCS#1, PKCS#8, SubjectPublicKeyInfo).</summary>

@@ -181,6 +181,8 @@ internal sealed class TrayLink : IDisposable {
     }
 
     private readonly CancellationTokenSource _cts = new();
+    // True while this process holds at least one instance of the pipe, so later listeners may join it.
+    private static bool _holdsName;
 
     /// <summary>
     /// The loop runs in the background until Dispose cancels it.
@@ -207,9 +209,13 @@ internal sealed class TrayLink : IDisposable {
         }
         // Allowing the maximum number of instances lets a new listener open while earlier
         // connections are still being served.
-        return NamedPipeServerStreamAcl.Create(PipeName(), PipeDirection.InOut,
+        // The first listener must create the name itself; it fails if another process already owns it.
+        var p = NamedPipeServerStreamAcl.Create(PipeName(), PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances,
-            PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, sec);
+            PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous | (_holdsName ? PipeOptions.None : PipeOptions.FirstPipeInstance), 0, 0, sec);
+        _holdsName = true;
+        return p;
     }
 
     private async Task Loop() {
@@ -225,7 +231,7 @@ internal sealed class TrayLink : IDisposable {
                 _ = Task.Run(() => Serve(mine));
             } catch (OperationCanceledException) {
                 s?.Dispose(); return;
-            } catch (Exception ex) { s?.Dispose();
+            } catch (Exception ex) { s?.Dispose(); _holdsName = false;
                 Log.Warn("tray link: " + ex.Message);
                 // After any other failure there is a 3 s pause before retrying, so a lasting error
                 // cannot spin. Cancelling during the pause also ends the loop.
