@@ -43,7 +43,7 @@ internal static class UpdateNotice {
     /// </summary>
     internal static string LinkText(Version? newer) => newer is null
         ? "Check for updates"
-        : "Update now (version " + newer.ToString(3) + " is ready)";
+        : "Update now (version " + newer.ToString(newer.Build < 0 ? 2 : 3) + " is ready)";
 
     /// <summary>The plain-English result line the check window shows (code from the tray's 'check-update now' verb).</summary>
     internal static string ResultText(int code) => code switch {
