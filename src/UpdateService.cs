@@ -367,7 +367,7 @@ internal sealed class UpdateService : IDisposable
             if (localName.Equals("config.json", StringComparison.OrdinalIgnoreCase) && File.Exists(local))
             {
                 try { merged = MergePreservingLocal(body, File.ReadAllBytes(local)); }
-                catch (Exception mx) { Log.Error("config merge, pushing as-is: " + mx.Message); }
+                catch (Exception mx) { Log.Error("config merge failed, keeping the local file: " + mx.Message); return false; }
             }
 
             // Compared with the file on disk after merging, so a push that differs only in
@@ -400,7 +400,9 @@ internal sealed class UpdateService : IDisposable
                          ?? new JsonObject();
         // A local file whose root isn't an object skips both loops, and the pushed config is
         // returned unchanged.
-        var localNode = JsonNode.Parse(Encoding.UTF8.GetString(Bytes.StripBom(localBytes))) as JsonObject;
+        // The local file is read as leniently as a hand edit may leave it, comments and trailing commas included.
+        var localNode = JsonNode.Parse(Encoding.UTF8.GetString(Bytes.StripBom(localBytes)), documentOptions:
+            new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject;
         if (localNode is not null)
         {
             foreach (var key in PreserveKeys)

@@ -58,6 +58,16 @@ public class ProgramTests
     }
 
     [Fact]
+    public void APushedConfigKeepsThisPcsOwnSettingsFromAHandEditedConfig()
+    {
+        var pushed = System.Text.Encoding.UTF8.GetBytes("{\"BusinessName\": \"Fleet Techs\", \"GuardianEmail\": \"\"}");
+        var local = System.Text.Encoding.UTF8.GetBytes("{\n  // added by hand\n  \"GuardianEmail\": \"daughter@example.com\",\n}");
+        var merged = JsonNode.Parse(UpdateService.MergePreservingLocal(pushed, local))!;
+        Assert.Equal("Fleet Techs", (string?)merged["BusinessName"]);
+        Assert.Equal("daughter@example.com", (string?)merged["GuardianEmail"]);
+    }
+
+    [Fact]
     public void ReleaseKeysSignAFileThatVerifiesAndATamperedOneDoesNot()
     {
         var dir = Path.Combine(Scratch.Root, "keys-" + Guid.NewGuid().ToString("N"));
