@@ -120,4 +120,17 @@ internal sealed class WarningBanner : Form
     /// Appears without taking focus, so typing keeps going to the window the person was using.
     /// </summary>
     protected override bool ShowWithoutActivation => true;
+
+    /// <summary>A system close request (such as Alt+F4) counts as acknowledging the warning.</summary>
+    protected override void WndProc(ref Message m)
+    {
+        const int WM_SYSCOMMAND = 0x0112;
+        const int SC_CLOSE = 0xF060;
+        if (m.Msg == WM_SYSCOMMAND && ((int)m.WParam & 0xFFF0) == SC_CLOSE)
+        {
+            Acknowledge();
+            return;
+        }
+        base.WndProc(ref m);
+    }
 }

@@ -158,6 +158,13 @@ public class BrandTests
         Click(banner, "I understand — close");
         Assert.Equal("sig-2", dismissed);
         Assert.False(banner.Visible);
+        // Alt+F4 (the system's close command) counts as understood, and the window stays for the next warning.
+        banner.ShowScam("sig-3", new List<string>(), web: false);
+        typeof(Form).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(banner, new object[] { Message.Create(banner.Handle, 0x0112, (IntPtr)0xF060, IntPtr.Zero) });
+        Application.DoEvents();
+        Assert.Equal("sig-3", dismissed);
+        Assert.False(banner.IsDisposed);
     }
 
     [Fact]
