@@ -131,7 +131,7 @@ namespace ScamCheckPro
         /// </summary>
         public int ScamScoreThreshold { get; set; } = 5;                   // score at/above which a message is blocked
 
-        // ---------- Provider branding (2026-07-13) — how the shop's name and phone appear to the client ----------
+        // ---------- Provider branding — how the shop's name and phone appear to the client ----------
         public bool EnableBlockNotices { get; set; } = true;               // show the "we blocked this for you" card
         public string BusinessName { get; set; } = "BrimeTec";        // spoken on every notice
         public string BusinessPhone { get; set; } = "(555) 010-0199";
@@ -152,7 +152,7 @@ namespace ScamCheckPro
         public bool AutoUpdateConfig { get; set; } = true;
         public bool AutoUpdateApp { get; set; } = true;
 
-        // Update signing (2026-07-15). The PUBLIC half of the RSA key that update signatures are checked against.
+        // Update signing. The PUBLIC half of the RSA key that update signatures are checked against.
         public string UpdatePublicKeyPem { get; set; } = "";
         /// <summary>
         /// Defaults to false when omitted.
@@ -168,7 +168,7 @@ namespace ScamCheckPro
         /// </summary>
         public int LicenseGraceDays { get; set; } = 7;             // offline grace before protection stops
 
-        // Help and alerts (2026-07-16).
+        // Help and alerts.
         public string HelpServerUrl { get; set; } = "";
         /// <summary>
         /// Hours, unlike AlertBatchMinutes below.
@@ -179,13 +179,13 @@ namespace ScamCheckPro
 
         public bool EnableStats { get; set; } = true;            // counters shown on the help screen
 
-        // ---------- Where blocked apps are stopped (2026-07-13) ----------
+        // ---------- Where blocked apps are stopped ----------
         public bool EnableRemoteRules { get; set; } = true;
         public bool BlockRemote { get; set; } = true;
         public bool BlockCrypto { get; set; } = true;
         public bool BlockSsh { get; set; } = true;                  // OpenSSH install/service
 
-        // ---------- Store, URL list, services, extensions (2026-07-13) ----------
+        // ---------- Store, URL list, services, extensions ----------
         public bool EnableStoreGuard { get; set; } = true;           // gift-card payment methods
         public bool EnableUrlBlocking { get; set; } = true;          // network blocklist (nothing loads there)
         public bool EnableServiceSweep { get; set; } = true;         // close what a remote tool started

@@ -143,7 +143,7 @@ namespace ScamCheckPro
         }
 
         // ------------------------------------------------------------------
-        // Protection-pause flag (2026-07-12).
+        // Protection-pause flag.
         //   "update|<version>|<time>"  an update-driven restart — pause for UpdatePause
         //   "install|<time>"           another installer — pause for InstallPause
         // A flag in any other form is held.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ScamCheckPro
 {
     /// <summary>
-    /// One "we blocked this" card at a time (2026-07-13).
+    /// One "we blocked this" card at a time.
     ///
     /// Two different banners must both appear, but the same banner must not appear again while it
     /// is still open or within a short window after it was shown.

@@ -33,7 +33,7 @@ namespace ScamCheckPro
         /// <summary>A context menu is open - hold Peek so the button isn't fighting the cursor.</summary>
         bool _menuOpen;
 
-        // ---- docking (v1.16) ----------------------------------------------------------
+        // ---- docking ----------------------------------------------------------
         /// <summary>Where the door is right now (Full / Tucked / Peek).</summary>
         ButtonDock.Mode _mode;
         /// <summary>Saved spot: side, fraction, and whether it rests tucked away.</summary>

@@ -122,7 +122,7 @@ static class PinActions
             TechPin.SetInteractive(cfg);
     }
 
-    // ----------------------------------------------------------- step 1: the plan's email + code
+    // ----------------------------------------------------------- the plan's email + code
     //
     // Returns true only when the PIN was actually removed.
 

@@ -507,7 +507,7 @@ namespace ScamCheckPro
         // Bring up the gift-card and wire-transfer payment wall.
         private void StartPayment()
         {
-            // EnablePaymentCircuitBreaker=false remains the kill switch.
+            // EnablePaymentCircuitBreaker=false is the kill switch.
             CheckService.RiskNow = CheckRisk;
             try
             {
@@ -955,7 +955,7 @@ namespace ScamCheckPro
         }
 
         // Explicit, user-invoked "are there any new builds?" check. The background
-        // CheckNow already runs every 6h; this just surfaces the result honestly.
+        // CheckNow already runs every hour; this just surfaces the result honestly.
         // Must never block the UI thread on a network call, so the lookup runs on a
         // background task and the only part marshalled back is the MessageBox
         // itself -- don't move the Task.Run inside the OnUi lambda or the blocking
