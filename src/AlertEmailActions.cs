@@ -178,8 +178,8 @@ internal static class AlertEmailActions
         if (existing is null)
         {
             // The limit of 3 counts every saved entry, stopped ones too.
-            if (AlertEmails.Load().Count >= 3)
-                return "You can add up to " + 3 + " addresses." +
+            if (AlertEmails.Load().Count >= AlertEmails.Max)
+                return "You can add up to " + AlertEmails.Max + " addresses." +
                        " Remove one first.";
             // The elevated run reports success whatever happened in the helper, so the list is
             // read back to confirm the address really landed.

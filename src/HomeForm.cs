@@ -474,7 +474,7 @@ internal sealed class HomeForm : Form
         var gap = BrandUi.S(10);
         var textH = Measure(intro, smallF, cw - pad * 2);
         // At most three addresses; the Add button goes away at three.
-        var canAdd = addrs.Count < 3;
+        var canAdd = addrs.Count < AlertEmails.Max;
         var anyOn = addrs.Any(e => e.Status == "on");
         var rows = (canAdd ? 1 : 0) + (anyOn ? 1 : 0) + (hasWho ? 1 : 0);
         var busyH = _emailBusy != null ? BrandUi.S(30) : 0;
@@ -1252,13 +1252,13 @@ internal sealed class HomeForm : Form
     {
         if (_remote == null) return;
         var seen = _remote.Tools
-            .Where(t => RemoteHistory.Latest(t, 3).Count > 0 || t.RunsUtc.Count > 0 || t.Sessions.Any(s => s.Refused))
+            .Where(t => RemoteHistory.Latest(t, RemoteHistory.ShowPerTool).Count > 0 || t.RunsUtc.Count > 0 || t.Sessions.Any(s => s.Refused))
             .ToList();
         if (seen.Count == 0) return;
         AddSection("Remote sessions (connections to this computer)");
         foreach (var t in seen)
         {
-            var recent = RemoteHistory.Latest(t, 3);
+            var recent = RemoteHistory.Latest(t, RemoteHistory.ShowPerTool);
             var refused = t.Sessions.Count(s => s.Refused);
             var lines = new List<string>();
             if (recent.Count > 0)

@@ -46,7 +46,7 @@ internal static class Program
     {
         // This returns before logging or config load. Exit code 42 is the only result.
         if (args.Length == 1 && args[0].Equals("--update-selftest", StringComparison.OrdinalIgnoreCase))
-            Environment.Exit(42);
+            Environment.Exit(UpdateSelfTest.ExitCode);
 
         if (args.Length >= 1 && args[0].Equals("--blocked", StringComparison.OrdinalIgnoreCase))
         {

@@ -75,10 +75,10 @@ internal static class RemoteHistoryGather
         var machine = new List<Activity>();
         var cutoff = DateTime.UtcNow - MachineDays;
         // The Windows records are read from 90 days back, or from one day before the earliest
-        // start among each tool's RemoteHistory.Latest(t, 3) sessions if that is more recent.
+        // start among each tool's RemoteHistory.Latest(t, RemoteHistory.ShowPerTool) sessions if that is more recent.
         // Example: with those starts 10, 20 and 30 days ago, the cutoff is 31 days ago. With no
         // sessions the default is now, and the cutoff becomes one day ago.
-        var newest = tools.SelectMany(t => RemoteHistory.Latest(t, 3)).Select(s => s.StartUtc).DefaultIfEmpty(DateTime.UtcNow).Min();
+        var newest = tools.SelectMany(t => RemoteHistory.Latest(t, RemoteHistory.ShowPerTool)).Select(s => s.StartUtc).DefaultIfEmpty(DateTime.UtcNow).Min();
         if (newest > cutoff) cutoff = newest.AddDays(-1);
         // Windows records are read only when some tool has at least one session.
         if (tools.Any(t => t.Sessions.Count > 0))
@@ -96,7 +96,7 @@ internal static class RemoteHistoryGather
         {
             // A null onlyTool shows every tool. The name match ignores case.
             var shown = hist.Tools.Where(t => onlyTool == null || t.Tool.Equals(onlyTool, StringComparison.OrdinalIgnoreCase)).ToList();
-            var newest = shown.SelectMany(t => RemoteHistory.Latest(t, 3)).Select(s => s.StartUtc).ToList();
+            var newest = shown.SelectMany(t => RemoteHistory.Latest(t, RemoteHistory.ShowPerTool)).Select(s => s.StartUtc).ToList();
 
             // Re-read this machine's records when the saved ones are missing or start too late,
             // and add the user's own records from the same point on.

@@ -36,7 +36,7 @@ internal static class RemoteShare
             tools = tools.Select(t => new
             {
                 tool = t.Tool,
-                lines = RemoteHistory.Latest(t, 3).Select(RemoteHistory.ShortLine).ToList(),
+                lines = RemoteHistory.Latest(t, RemoteHistory.ShowPerTool).Select(RemoteHistory.ShortLine).ToList(),
                 refused = t.Sessions.Count(s => s.Refused),
             }).ToList(),
             worth,

@@ -59,7 +59,7 @@ ul.raw li,ul.logs li{overflow-wrap:anywhere;font-size:14px}a{color:var(--brand)}
         foreach (var th in visible)
         {
             sb.Append("<section class=\"tool\"><h2>").Append(E(th.Tool)).Append("</h2>");
-            var recent = RemoteHistory.Latest(th, 3);
+            var recent = RemoteHistory.Latest(th, RemoteHistory.ShowPerTool);
             // Counts refused attempts across all of the tool's sessions, not just the recent ones
             // shown.
             var refused = th.Sessions.Count(s => s.Refused);
