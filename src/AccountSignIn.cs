@@ -177,7 +177,7 @@ internal static class AccountSignIn
                         status.Text = "";
                         // The status line follows whichever box is visible.
                         status.Top = on ? code.Bottom + BrandUi.S(6) : email.Bottom + BrandUi.S(6);
-                        (on ? (Control)code : email).Focus();
+                        (on ? code : email).Focus();
                     };
 
                     send.Click += async (_, __) =>

@@ -443,7 +443,7 @@ internal static class AlertEmailActions
         f.Shown += (_, _) =>
         {
             f.Activate();
-            (nameBox.Text.Length == 0 ? (Control)nameBox : compBox).Focus();
+            (nameBox.Text.Length == 0 ? nameBox : compBox).Focus();
         };
         if (f.ShowDialog() != DialogResult.OK) return null;
         // Both values are returned cleaned, not as typed.

@@ -70,8 +70,7 @@ namespace ScamCheckPro
         public static bool RunNow()
         {
             // Fails on a non-zero exit code, on a timeout, or if schtasks could not start.
-            int code = Run("/Run", "/TN", TaskName);
-            return code == 0;
+            return Run("/Run", "/TN", TaskName) == 0;
         }
 
         // How long a pause flag written before an update keeps the watchdog from restarting protection.

@@ -281,7 +281,7 @@ internal sealed class CheckForm : Form
         ShowPaste();
         // The old bitmap is disposed only after ShowPaste has replaced the preview that was
         // painting it. Disposing it first would leave a live PictureBox holding a disposed image.
-        try { ((Image)old)?.Dispose(); } catch { }
+        try { old?.Dispose(); } catch { }
     }
 
     private void StartScreenAnalysis()

@@ -198,8 +198,7 @@ internal static class ClickThrough
         if (MailPageKind.IsOpenMessage(title, text)) return true;
         // Text under 120 characters is never taken for a mail.
         if (string.IsNullOrWhiteSpace(text) || text.Length < 120) return false;
-        var read = MailRead.Read(text, title);
-        return read is { HeaderFound: true, Sender: not null };
+        return MailRead.Read(text, title) is { HeaderFound: true, Sender: not null };
     }
 
     /// <summary>

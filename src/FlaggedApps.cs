@@ -67,9 +67,8 @@ internal static class FlaggedApps
 
         Add("start-up", () =>
         {
-            foreach (var s in StartupScan.Scan(cfg))
+            foreach (var item in StartupScan.Scan(cfg))
             {
-                var item = s;
                 if (item.TurnedOff)
                 {
                     list.Add(new FlagItem(item.Name, "Turned off", item.Why, item.Severity, true, item.Where,

@@ -955,9 +955,7 @@ internal sealed class HomeForm : Form
                     Bounds = new Rectangle(tx, ty, tw, BrandUi.S(24)),
                     AccessibleName = txt + ". Click to see.",
                 };
-                // A local copy for the closure.
-                var target = tab;
-                t.Click += (_, _) => Run(() => SelectTab(target));
+                t.Click += (_, _) => Run(() => SelectTab(tab));
                 card.Controls.Add(t);
                 ty += BrandUi.S(26);
             }
@@ -1223,17 +1221,15 @@ internal sealed class HomeForm : Form
             // Allowed items without an undo are listed with a way to take the choice back.
             foreach (var f in here.Where(x => x.Allowed && (x.Undo == null || x.UndoLabel == null)))
             {
-                var item = f;
-                var hasTokens = item.Tokens != null;
-                AddRow(f.Name, f.Kind + " — " + f.Why, hasTokens && item.IsRemote ? "Allowed" : "Kept", StatusChip.Tone.Neutral, "–",
-                    null, null, (hasTokens && item.IsRemote) ? "Stop allowing" : "Stop keeping", () => AllowItem(item, false));
+                var hasTokens = f.Tokens != null;
+                AddRow(f.Name, f.Kind + " — " + f.Why, hasTokens && f.IsRemote ? "Allowed" : "Kept", StatusChip.Tone.Neutral, "–",
+                    null, null, (hasTokens && f.IsRemote) ? "Stop allowing" : "Stop keeping", () => AllowItem(f, false));
             }
             // Items turned off by a fix keep their own undo button.
             foreach (var f in here.Where(x => x.Allowed && x.Undo != null && x.UndoLabel != null))
             {
-                var item = f;
                 AddRow(f.Name, f.Why + (f.Where.Length > 0 ? "  (" + f.Where + ")" : ""), "Turned off",
-                    StatusChip.Tone.Neutral, "–", null, null, item.UndoLabel, FlagAction(item.Undo!));
+                    StatusChip.Tone.Neutral, "–", null, null, f.UndoLabel, FlagAction(f.Undo!));
             }
         }
 
@@ -1402,9 +1398,8 @@ internal sealed class HomeForm : Form
             buttons.Add((f.FixLabel, FlagAction(f.Fix), BrandButton.Kind.Primary));
         if (f.Second != null && f.SecondLabel != null)
             buttons.Add((f.SecondLabel, OpenShortcut(f.Second), BrandButton.Kind.Neutral));
-        var item = f;
-        var word = item.Tokens != null ? (item.IsRemote ? "Allow this app" : "Keep this app") : "Keep as is";
-        buttons.Add((word, () => AllowItem(item, true), BrandButton.Kind.Neutral));
+        var word = f.Tokens != null ? (f.IsRemote ? "Allow this app" : "Keep this app") : "Keep as is";
+        buttons.Add((word, () => AllowItem(f, true), BrandButton.Kind.Neutral));
         var detail = f.Kind + " — " + f.Why + (f.Where.Length > 0 ? "  (" + f.Where + ")" : "");
         if (f.IsRemote)
         {
@@ -1499,7 +1494,6 @@ internal sealed class HomeForm : Form
 
     private void AllowItem(FlagItem item, bool allow)
     {
-        var local = Biz;
         // Allowing a remote tool is a real decision someone else may make for
         // them (a family member helping), so make them sure.
         if (allow && item.IsRemote)
@@ -1511,7 +1505,7 @@ internal sealed class HomeForm : Form
         }
         else if (allow)
         {
-            var ok = BrandUi.TopMessage("Keep " + item.Name + " as it is? BelleZa Scam Check Pro will stop pointing it out.", local, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            var ok = BrandUi.TopMessage("Keep " + item.Name + " as it is? BelleZa Scam Check Pro will stop pointing it out.", Biz, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (ok != DialogResult.Yes) return;
         }
         try
@@ -1733,8 +1727,7 @@ internal sealed class HomeForm : Form
                 Variant = d == days ? BrandButton.Kind.Primary : BrandButton.Kind.Neutral,
                 Bounds = new Rectangle(pad + (i % 2) * (halfW + gap), BrandUi.S(74) + (i / 2) * (rowH + gap), halfW, rowH),
             };
-            var chosen = d;
-            b.Click += (_, _) => Run(() => { ManualChecks.SetDays(chosen); if (!IsDisposed && _tabs.Selected == 3) ShowTab(3); UpdateChrome(); });
+            b.Click += (_, _) => Run(() => { ManualChecks.SetDays(d); if (!IsDisposed && _tabs.Selected == 3) ShowTab(3); UpdateChrome(); });
             card.Controls.Add(b);
         }
 
@@ -1813,8 +1806,7 @@ internal sealed class HomeForm : Form
             if (chipClick != null)
             {
                 status.Link = true;
-                var open = chipClick;
-                status.Click += (_, _) => Run(open);
+                status.Click += (_, _) => Run(chipClick);
                 status.AccessibleName = chip + " — open";
             }
             rightControl = status;
@@ -1888,8 +1880,7 @@ internal sealed class HomeForm : Form
             {
                 var (bTxt, act, bK) = buttons[idx];
                 var b = new BrandButton { Text = bTxt, Variant = bK, Bounds = new Rectangle(bx, y + ri * (btnH + gap), bw, btnH) };
-                var a = act;
-                b.Click += (_, _) => Run(a);
+                b.Click += (_, _) => Run(act);
                 card.Controls.Add(b);
                 bx += bw + gap;
             }

@@ -44,7 +44,7 @@ namespace ScamCheckPro
                 if (!start) { continue; }
                 // An end time that fails to parse leaves EndUtc null, and the length then shows as
                 // not recorded.
-                DateTime? end = RemoteHistory.TryUtc(m.Groups["e"].Value, "dd-MM-yyyy HH:mm:ss", out var e) ? e : (DateTime?)null;
+                DateTime? end = RemoteHistory.TryUtc(m.Groups["e"].Value, "dd-MM-yyyy HH:mm:ss", out var e) ? e : null;
                 var who = m.Groups["name"].Value.Trim();
                 var type = m.Groups["type"].Value;
                 var notes = new List<string>();

@@ -23,7 +23,7 @@ internal sealed record RemoteSession(
     /// reported; a start of 10:00 and an end of 10:45 gives 45 minutes.
     /// </summary>
     public TimeSpan? Length =>
-        EndUtc is { } e && e >= StartUtc ? e - StartUtc : (TimeSpan?)null;
+        EndUtc is { } e && e >= StartUtc ? e - StartUtc : null;
 }
 
 /// <summary>Everything one tool's traces add up to.</summary>

@@ -279,14 +279,13 @@ internal sealed class RemoteSessionWatch : IDisposable
         if (bar is Rectangle r)
             candidates.Add(new State(Kind.Support, _cfg.RemoteSupportName, null, support, r));
 
-        var buf = candidates;
         // This is set before dismissals are filtered. A session the user dismissed still counts
         // for RiskySessionActive and DisconnectCurrent.
-        _risky = buf.FirstOrDefault(c => c.Kind != Kind.Support);
+        _risky = candidates.FirstOrDefault(c => c.Kind != Kind.Support);
         lock (_dismissed)
         {
-            var keys = new HashSet<string>(buf.Select(c => c.Key));
-            if (buf.Any(c => c.Kind == Kind.Support)) _supportLastSeen = DateTime.UtcNow;
+            var keys = new HashSet<string>(candidates.Select(c => c.Key));
+            if (candidates.Any(c => c.Kind == Kind.Support)) _supportLastSeen = DateTime.UtcNow;
             // A key is dropped once its session is no longer detected. A support key also survives
             // gaps in detection. If the bar vanishes for 90 s and returns, the note stays hidden;
             // after 2 minutes it shows again.
@@ -294,7 +293,7 @@ internal sealed class RemoteSessionWatch : IDisposable
                 (!k.StartsWith("Support|") || DateTime.UtcNow - _supportLastSeen >= TimeSpan.FromMinutes(2)));
             // The first candidate not dismissed wins. Dismissing one session lets the next
             // candidate appear on the following tick.
-            return buf.FirstOrDefault(c => !_dismissed.Contains(c.Key)) ?? State.Nothing;
+            return candidates.FirstOrDefault(c => !_dismissed.Contains(c.Key)) ?? State.Nothing;
         }
     }
 

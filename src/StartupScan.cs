@@ -207,8 +207,7 @@ internal static class StartupScan
                     null);
         }
 
-        var judged = Judge(cfg, e.Name, e.Command, out exe);
-        return judged;
+        return Judge(cfg, e.Name, e.Command, out exe);
     }
 
     internal static System.ValueTuple<Health, string, string?>? Judge(AppConfig cfg, string name, string command, out string exe)

@@ -161,7 +161,7 @@ internal sealed class TamperWatch : IDisposable
                 uint signatures = (Convert.ToUInt32(mo["productState"] ?? 0u) >> 8) & 0xFF;
                 if (signatures == 0x10 || signatures == 0x11) on = true;
             }
-            s.AntivirusOn = any ? on : (bool?)null;
+            s.AntivirusOn = any ? on : null;
         }
         catch { s.AntivirusOn = null; }
 

@@ -560,10 +560,9 @@ namespace ScamCheckPro
             if (!_cfg.EnableProtectiveDns) return;
             // Point the adapters at the filter now, and again whenever the network
             // changes (docking, Wi-Fi, VPN) so the new interface is filtered too.
-            var cfgSnapshot = _cfg;
             // Apply runs on the thread pool so changing adapter settings never stalls the UI
             // thread.
-            _ = Task.Run(() => ProtectiveDns.Apply(cfgSnapshot));
+            _ = Task.Run(() => ProtectiveDns.Apply(_cfg));
             // The network-change hook is added only once. Without this check, each module restart
             // would add another handler, and each address change would apply DNS several times.
             if (_dnsReapply == null)
