@@ -28,22 +28,22 @@ internal static class AccountSignIn
         {
             BrandUi.StyleForm(form, 520);
             int m = BrandUi.S(20), left = m, cw = BrandUi.S(520) - m * 2, big = BrandUi.S(46), gap = BrandUi.S(10);
-            // t1 and b1 are used only to measure text height for the label bounds.
-            using (var t1 = BrandFonts.H2) using (var b1 = BrandFonts.Body)
+            // titleFont and bodyFont are used only to measure text height for the label bounds.
+            using (var titleFont = BrandFonts.H2) using (var bodyFont = BrandFonts.Body)
             {
-                string t1s = first ? "Activate On Spot Scam Check Pro" : "Sign in";
-                string b1s = (first
+                string titleText = first ? "Activate On Spot Scam Check Pro" : "Sign in";
+                string bodyText = (first
                     ? "Protection starts as soon as this computer is activated. "
                     : "") + "Type the email address you signed up with. We'll email you a 6-number code. There's no password or key to remember.";
                 var title = new Label
                 {
-                    Text = t1s, Font = BrandFonts.H2, ForeColor = BrandColors.TextDark, AutoSize = false,
-                    Bounds = new Rectangle(left, m, cw, BrandUi.TextHeight(t1s, t1, cw)),
+                    Text = titleText, Font = BrandFonts.H2, ForeColor = BrandColors.TextDark, AutoSize = false,
+                    Bounds = new Rectangle(left, m, cw, BrandUi.TextHeight(titleText, titleFont, cw)),
                 };
                 var body = new Label
                 {
-                    Text = b1s, Font = BrandFonts.Body, ForeColor = BrandColors.TextMuted, AutoSize = false,
-                    Bounds = new Rectangle(left, title.Bottom + BrandUi.S(8), cw, BrandUi.TextHeight(b1s, b1, cw)),
+                    Text = bodyText, Font = BrandFonts.Body, ForeColor = BrandColors.TextMuted, AutoSize = false,
+                    Bounds = new Rectangle(left, title.Bottom + BrandUi.S(8), cw, BrandUi.TextHeight(bodyText, bodyFont, cw)),
                 };
 
                 // Email addresses already on this computer that a scan found.
@@ -170,10 +170,10 @@ internal static class AccountSignIn
                         code.Visible = on;
                         signIn.Visible = on;
                         back.Visible = on;
-                        title.Text = on ? "Check your email" : t1s;
+                        title.Text = on ? "Check your email" : titleText;
                         body.Text = on
                             ? "We sent a 6-number code to " + sentTo + ". It works for 10 minutes. Nothing there? Look in your spam folder."
-                            : b1s;
+                            : bodyText;
                         status.Text = "";
                         // The status line follows whichever box is visible.
                         status.Top = on ? code.Bottom + BrandUi.S(6) : email.Bottom + BrandUi.S(6);

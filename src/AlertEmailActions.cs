@@ -194,9 +194,9 @@ internal static class AlertEmailActions
             return "Saved. Sending isn't set up on this computer yet, so no emails will go out. " +
                 (ServiceArea.Local(cfg) ? "Please call " + cfg.BusinessPhone + "." : "");
 
-        var who2 = AlertEmails.PersonName(cfg);
-        if (who2.Length == 0) who2 = "The owner of this computer";
-        var body = "Hello,\n\n" + who2 + " added your email address to On Spot Scam Check Pro" +
+        var person = AlertEmails.PersonName(cfg);
+        if (person.Length == 0) person = "The owner of this computer";
+        var body = "Hello,\n\n" + person + " added your email address to On Spot Scam Check Pro" +
             " on their computer (" + AlertEmails.ComputerLabel(cfg) + "), so you will hear from it if" +
             " something happens that often goes with a scam: a stranger getting remote access, a" +
             " fake virus warning, someone asking them to pay with gift cards, and so on.\n\n" +

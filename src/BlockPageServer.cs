@@ -244,13 +244,13 @@ internal sealed class BlockPageServer : System.IDisposable
         string logo = LogoDataUri();
         // An empty data URI falls back to the business name as HTML-encoded text.
         string logoTag = logo.Length > 0
-            ? $"<img src=\"{logo}\" alt=\"{WebEnc(biz)}\" style=\"max-width:230px;height:auto;margin-bottom:8px\">"
-            : "<div style=\"font-size:26px;font-weight:800;color:#0E5A82\">" + WebEnc(biz) + "</div>";
+            ? $"<img src=\"{logo}\" alt=\"{HtmlEncode(biz)}\" style=\"max-width:230px;height:auto;margin-bottom:8px\">"
+            : "<div style=\"font-size:26px;font-weight:800;color:#0E5A82\">" + HtmlEncode(biz) + "</div>";
 
         return
 $@"<!doctype html><html lang=""en""><head><meta charset=""utf-8"">
 <meta name=""viewport"" content=""width=device-width, initial-scale=1"">
-<title>{WebEnc(biz)} — Blocked</title></head>
+<title>{HtmlEncode(biz)} — Blocked</title></head>
 <body style=""margin:0;font-family:Segoe UI,Arial,sans-serif;background:#eef4f8;color:#1B2733"">
   <div style=""max-width:620px;margin:6vh auto;background:#fff;border-radius:14px;
               box-shadow:0 10px 40px rgba(14,90,130,.18);overflow:hidden"">
@@ -259,16 +259,16 @@ $@"<!doctype html><html lang=""en""><head><meta charset=""utf-8"">
       Blocked for your protection
     </div>
     <div style=""text-align:center;font-family:Consolas,monospace;font-size:18px;font-weight:700;
-                background:#0E5A82;color:#9fe3ff;padding:0 14px 14px"">{WebEnc(host)}</div>
+                background:#0E5A82;color:#9fe3ff;padding:0 14px 14px"">{HtmlEncode(host)}</div>
     <div style=""padding:24px 30px;font-size:17px;line-height:1.5"">
-      <p>You tried to open <b>{WebEnc(host)}</b>.</p>
+      <p>You tried to open <b>{HtmlEncode(host)}</b>.</p>
       <p>This is a <b>remote-control website</b>. Scammers direct people here to take over their
          computer and steal money.</p>
-      <p>{WebEnc(biz)} blocked it. If someone on the phone, in an email, or in a pop-up told you to
+      <p>{HtmlEncode(biz)} blocked it. If someone on the phone, in an email, or in a pop-up told you to
          visit it, that is a <b>scam — hang up</b>. You did nothing wrong.</p>
       <div style=""margin-top:22px;text-align:center;background:#29B4E2;color:#fff;border-radius:10px;
                   padding:16px;font-size:19px;font-weight:800"">
-        {WebEnc(ServiceArea.CallLine(_cfg, "Need real help? Call"))}
+        {HtmlEncode(ServiceArea.CallLine(_cfg, "Need real help? Call"))}
       </div>
     </div>
   </div>
@@ -291,7 +291,7 @@ $@"<!doctype html><html lang=""en""><head><meta charset=""utf-8"">
         return _logoDataUri;
     }
 
-    private static string WebEnc(string s) => System.Net.WebUtility.HtmlEncode(s);
+    private static string HtmlEncode(string s) => System.Net.WebUtility.HtmlEncode(s);
 
     public void Dispose()
     {

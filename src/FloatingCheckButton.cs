@@ -202,7 +202,7 @@ namespace ScamCheckPro
 
         void Reposition()
         {
-            System.Drawing.Rectangle target = ButtonDock.Layout(DockArea(CurrentScreen()), _mode, _place, SizeFor(_mode), Margin18);
+            System.Drawing.Rectangle target = ButtonDock.Layout(DockArea(CurrentScreen()), _mode, _place, SizeFor(_mode), EdgeMargin);
             // Bounds are set only on a real change, and Render runs only if the window is showing.
             bool moved = Bounds != target;
             if (moved) Bounds = target;
@@ -252,7 +252,7 @@ namespace ScamCheckPro
                 // The saved spot describes the full door, so a smaller tab is measured as if the
                 // full door sat at the same top-left.
                 if (_mode != ButtonDock.Mode.Full) b = new System.Drawing.Rectangle(b.Location, FullSize); // rest = the full door
-                ButtonDock.Remember(_place, DockArea(scr), b, dockedTo, Margin18);
+                ButtonDock.Remember(_place, DockArea(scr), b, dockedTo, EdgeMargin);
             }
             else _place.BottomGap = Math.Max(0, DockArea(scr).Bottom - Bottom);
         }
@@ -706,7 +706,7 @@ namespace ScamCheckPro
         /// Peek is 76 px wider than Full at a scale of 1, enough for the 68 px pill and its inset.
         /// </summary>
         static System.Drawing.Size PeekSize => new System.Drawing.Size(D(290), D(58));   // + Open pill
-        static int Margin18 => D(18);
+        static int EdgeMargin => D(18);
         static int PopZone => D(8);                                        // cursor this close to a screen edge = Peek
         static System.Drawing.Size TabSideSize => new System.Drawing.Size(D(54), D(58));
     }

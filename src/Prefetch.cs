@@ -79,9 +79,9 @@ internal static class Prefetch
         var ws = new byte[wsz];
         // The whole rest of the file is handed over; the uncompressed size
         // bounds the output.
-        var src2 = new byte[src.Length - start];
-        Buffer.BlockCopy(src, start, src2, 0, src2.Length);
-        int r = RtlDecompressBufferEx(CompressionFormatXpressHuff, dst, (uint)dst.Length, src2, (uint)src2.Length, out var final, ws);
+        var compressed = new byte[src.Length - start];
+        Buffer.BlockCopy(src, start, compressed, 0, compressed.Length);
+        int r = RtlDecompressBufferEx(CompressionFormatXpressHuff, dst, (uint)dst.Length, compressed, (uint)compressed.Length, out var final, ws);
         // Success also needs a non-zero output length; an empty result counts as failure.
         return r == 0 && final != 0;
     }
@@ -105,17 +105,17 @@ internal static class Prefetch
             var want = new HashSet<string>(exeNames.Select(n => n.ToUpperInvariant() + ".EXE"));
             foreach (var f in Directory.EnumerateFiles(dir, "*.pf"))
             {
-                var base_ = Path.GetFileName(f);
+                var fileName = Path.GetFileName(f);
                 // The last dash is the hash separator, so names that contain dashes still match.
-                int dash = base_.LastIndexOf('-');
-                if (dash <= 0 || !want.Contains(base_[..dash].ToUpperInvariant())) continue;
+                int dash = fileName.LastIndexOf('-');
+                if (dash <= 0 || !want.Contains(fileName[..dash].ToUpperInvariant())) continue;
                 var info = Read(f);
                 // Files without readable times are skipped, so such a name is absent rather than
                 // mapped to an empty list.
                 if (info is null || info.RunsUtc.Count == 0) continue;
                 // Every match ends in ".EXE", so trimming four characters is exact: "NOTEPAD.EXE"
                 // becomes "notepad".
-                var name = base_[..dash]; name = name[..^".exe".Length].ToLowerInvariant();
+                var name = fileName[..dash]; name = name[..^".exe".Length].ToLowerInvariant();
                 if (!result.TryGetValue(name, out var list)) result[name] = list = new List<DateTime>();
                 list.AddRange(info.RunsUtc);
             }

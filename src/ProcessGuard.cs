@@ -93,9 +93,9 @@ namespace ScamCheckPro
                 }
                 try
                 {
-                    using var key2 = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(IfeoRoot + @"\" + exeName);
-                    key2.SetValue("Debugger", $"\"{ourExe}\" --blocked \"{rawName}\"", Microsoft.Win32.RegistryValueKind.String);
-                    key2.SetValue("ScamCheckPro", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                    using var ifeoKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(IfeoRoot + @"\" + exeName);
+                    ifeoKey.SetValue("Debugger", $"\"{ourExe}\" --blocked \"{rawName}\"", Microsoft.Win32.RegistryValueKind.String);
+                    ifeoKey.SetValue("ScamCheckPro", 1, Microsoft.Win32.RegistryValueKind.DWord);
                     count++;
                 }
                 catch (Exception ex) { Log.Error("IFEO " + exeName + ": " + ex.Message); }

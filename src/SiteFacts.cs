@@ -144,21 +144,21 @@ internal static class SiteFactsService
         try { Task.WaitAll([regTask, rankTask, certTask, dangerTask], TimeSpan.FromSeconds(5)); } catch { }
 
         // A lookup still running after the wait counts as unknown; its late result is dropped.
-        DateTime? reg_ = regTask.IsCompletedSuccessfully ? regTask.Result : null;
+        DateTime? registered = regTask.IsCompletedSuccessfully ? regTask.Result : null;
         int? rank = rankTask.IsCompletedSuccessfully ? rankTask.Result : null;
         var cert = certTask.IsCompletedSuccessfully ? certTask.Result : (null, null, null);
         bool? danger = dangerTask.IsCompletedSuccessfully ? dangerTask.Result : null;
 
         // Cache what we actually have for next time: a known registration date, or a
         // popularity lookup that finished (even when the site isn't ranked).
-        if (cached is null && (reg_.HasValue || rankTask.IsCompletedSuccessfully))
-            lock (Gate) { var all = LoadCache(); all[reg] = new Cached { Registered = reg_, Rank = rank, At = DateTime.UtcNow }; SaveCache(all); }
+        if (cached is null && (registered.HasValue || rankTask.IsCompletedSuccessfully))
+            lock (Gate) { var all = LoadCache(); all[reg] = new Cached { Registered = registered, Rank = rank, At = DateTime.UtcNow }; SaveCache(all); }
 
         // The domain shown is the registrable one, so "shop.example.co.uk" is reported as
         // "example.co.uk".
         return new SiteFacts(
             reg,                                // shown per registrable domain
-            reg_,
+            registered,
             rank,
             isHttps,
             isHttps ? cert.Item1 : null,

@@ -217,9 +217,9 @@ internal static class StartupControl
                         using var k = hive.CreateSubKey(path, true);
                         // Only ExpandString is kept; every other old kind is written back as
                         // String.
-                        var kind2 = Enum.TryParse<RegistryValueKind>(r.OldKind, out var vk) && vk == RegistryValueKind.ExpandString
+                        var valueKind = Enum.TryParse<RegistryValueKind>(r.OldKind, out var vk) && vk == RegistryValueKind.ExpandString
                             ? RegistryValueKind.ExpandString : RegistryValueKind.String;
-                        k.SetValue(sub, r.OldValue, kind2);
+                        k.SetValue(sub, r.OldValue, valueKind);
                     }
                     break;
                 case "folder":

@@ -143,13 +143,13 @@ internal static class TechPin
         using var f = new Form { Text = "Lumivale Scam Check Pro — PIN", TopMost = true, ShowInTaskbar = true };
         BrandUi.StyleForm(f, 420);
         int pad = BrandUi.S(20), w = BrandUi.S(420) - pad * 2;
-        var note2 = note ?? $"A PIN is needed to {action}.\n\nNever tell your PIN to anyone who calls or messages you.";
+        var noteText = note ?? $"A PIN is needed to {action}.\n\nNever tell your PIN to anyone who calls or messages you.";
         using var headFont = BrandFonts.H2;
         using var bodyFont = BrandFonts.Body;
         int headH = BrandUi.TextHeight(title, headFont, w);
-        int noteH = BrandUi.TextHeight(note2, bodyFont, w);
+        int noteH = BrandUi.TextHeight(noteText, bodyFont, w);
         var head = new Label { Text = title, Font = BrandFonts.H2, ForeColor = BrandColors.TextDark, AutoSize = false, Bounds = new(pad, pad, w, headH) };
-        var noteLbl = new Label { Text = note2, Font = BrandFonts.Body, ForeColor = BrandColors.TextMuted, AutoSize = false, Bounds = new(pad, head.Bottom + BrandUi.S(8), w, noteH) };
+        var noteLbl = new Label { Text = noteText, Font = BrandFonts.Body, ForeColor = BrandColors.TextMuted, AutoSize = false, Bounds = new(pad, head.Bottom + BrandUi.S(8), w, noteH) };
         box = new TextBox { UseSystemPasswordChar = true, Font = new System.Drawing.Font("Segoe UI", 18), MaxLength = 12, TextAlign = HorizontalAlignment.Center, Bounds = new(pad, noteLbl.Bottom + BrandUi.S(14), w, BrandUi.S(44)) };
         box.KeyPress += (_, e) => { if (!char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar)) e.Handled = true; };
 
