@@ -204,7 +204,7 @@ internal static class BrowserCheck
         // Sites that have been given permission to pop up notifications on the screen
         if (prefs["profile"]?["content_settings"]?["exceptions"]?["notifications"] is JsonObject notif)
         {
-            var machines = new List<(string pattern, string host)>();
+            var notifySites = new List<(string pattern, string host)>();
             foreach (var kv in notif)
             {
                 int setting = 0;
@@ -219,18 +219,18 @@ internal static class BrowserCheck
                 // The leading dot makes subdomains match: "mail.google.com" passes, but
                 // "notgoogle.com" does not.
                 if (Friendly.Any(f => host == f || host.EndsWith("." + f))) continue;
-                machines.Add((kv.Key, host));
+                notifySites.Add((kv.Key, host));
             }
 
-            if (machines.Count > 0)
+            if (notifySites.Count > 0)
             {
-                bool spammy = machines.Any(a => SpammyHost.IsMatch(a.host));
+                bool spammy = notifySites.Any(a => SpammyHost.IsMatch(a.host));
                 // The raw pattern keys are captured now. The fix later writes only to the entries
                 // that still exist, and only those are counted.
-                var patterns = machines.Select(a => a.pattern).ToList();
+                var patterns = notifySites.Select(a => a.pattern).ToList();
                 list.Add(new Finding(b.Name + ": pop-up notifications",
-                    machines.Count + " website(s) can pop up notifications on your screen: " +
-                    string.Join(", ", machines.Take(4).Select(a => a.host)) + (machines.Count > 4 ? "…" : "") +
+                    notifySites.Count + " website(s) can pop up notifications on your screen: " +
+                    string.Join(", ", notifySites.Take(4).Select(a => a.host)) + (notifySites.Count > 4 ? "…" : "") +
                     ". Fake virus warnings often arrive this way.",
                     spammy ? Health.Problem : Health.Attention, where, "Turn these off", () =>
                         BlockNotifications(b, prefsPath, patterns)));

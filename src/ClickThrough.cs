@@ -249,8 +249,8 @@ internal static class ClickThrough
             // The second Substring argument is a length, not an end index: a match at 40 of length
             // 9 gives lo 0 and length 309, so a window clipped at the start reaches further past
             // the name.
-            var hi = Math.Min(body.Length - lo, Gap * 2 + m.Length);
-            if (SignInWords.IsMatch(body.Substring(lo, hi))) return true;
+            var length = Math.Min(body.Length - lo, Gap * 2 + m.Length);
+            if (SignInWords.IsMatch(body.Substring(lo, length))) return true;
         }
         return false;
     }

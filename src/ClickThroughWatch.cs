@@ -105,12 +105,12 @@ internal sealed class ClickThroughWatch : IDisposable
             // With the buttons swapped in system settings, the primary button is the physical
             // right one, so 0x02 is read instead of 0x01. The high bit 0x8000 means the button is
             // down at this moment.
-            bool left = (GetAsyncKeyState(GetSystemMetrics(SM_SWAPBUTTON) != 0 ? 0x02 : 0x01) & 0x8000) != 0;
+            bool primary = (GetAsyncKeyState(GetSystemMetrics(SM_SWAPBUTTON) != 0 ? 0x02 : 0x01) & 0x8000) != 0;
             // 0x04 is the middle button. A press of it counts the same as a primary press.
-            bool right = (GetAsyncKeyState(0x04) & 0x8000) != 0;
+            bool middle = (GetAsyncKeyState(0x04) & 0x8000) != 0;
             // Only the change from up to down counts, so a button held across several 50 ms polls
             // is one click.
-            bool down = left || right, fresh = down && !_wasDown;
+            bool down = primary || middle, fresh = down && !_wasDown;
             _wasDown = down;
             if (!fresh) return;
 

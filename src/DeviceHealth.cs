@@ -224,13 +224,13 @@ internal static class DeviceHealth
             return new DeviceCheck("Firewall", Health.Good, products.First(p => p.Active).Name + " firewall is on.");
 
         // The per-network switches, read from the same place Windows's own setting writes them.
-        bool domain = FirewallProfile("StandardProfile"), network = FirewallProfile("PublicProfile");
-        if (domain && network)
+        bool privateOn = FirewallProfile("StandardProfile"), publicOn = FirewallProfile("PublicProfile");
+        if (privateOn && publicOn)
             return new DeviceCheck("Firewall", Health.Good, "Windows Firewall is on.");
 
         // If just one switch is on, the text says "for some networks".
         return new DeviceCheck("Firewall", Health.Problem,
-            "Windows Firewall is turned off" + (domain || network ? " for some networks." : ".") + " Turn it back on for every network.",
+            "Windows Firewall is turned off" + (privateOn || publicOn ? " for some networks." : ".") + " Turn it back on for every network.",
             "Turn it on", () => SecurityFix.TurnOn("firewall"),
             openButton: "Open firewall settings",
             onOpen: Page("windowsdefender://network", "Start → Settings → Privacy & security → Windows Security → Firewall & network protection."));

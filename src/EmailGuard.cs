@@ -77,11 +77,11 @@ sealed class EmailGuard : IDisposable
         if (browser)
         {
             if (!BrowserReads.Allowed(fg)) return;
-            bool sameLong = view == _lastView;
-            if (!BrowserReads.ReadAgain(mail, sameLong, DateTime.UtcNow - _lastViewRead, DateTime.UtcNow - _lastViewFirst, _lastViewLong))
+            bool sameView = view == _lastView;
+            if (!BrowserReads.ReadAgain(mail, sameView, DateTime.UtcNow - _lastViewRead, DateTime.UtcNow - _lastViewFirst, _lastViewLong))
             {
                 // StillShowing goes only to the view that was last noted as an email.
-                if (mail && sameLong && view == _notedView) _click?.StillShowing();
+                if (mail && sameView && view == _notedView) _click?.StillShowing();
                 return;
             }
         }
@@ -196,8 +196,8 @@ sealed class EmailGuard : IDisposable
         ScamVerdict verdict = _engine.Evaluate(text);
         // OCR is tried for a browser only when the read is not already a scam and is under 1500
         // characters, and for a mail program only when MailRead judges the pane read poor.
-        bool readResult = browser ? !verdict.IsScam(_cfg.ScamScoreThreshold) && text.Length < 1500 : !MailRead.ReadWell(text);
-        if (readResult)
+        bool tryOcr = browser ? !verdict.IsScam(_cfg.ScamScoreThreshold) && text.Length < 1500 : !MailRead.ReadWell(text);
+        if (tryOcr)
         {
             try
             {

@@ -41,8 +41,8 @@ internal sealed class ExtensionWatch(AppConfig cfg, Action<string, string> onBlo
         // With no store answer there is no verdict yet. Tick leaves it unseen to ask again.
         if (!storeKnown) return null;
 
-        var (ext, why) = BrowserHealth.Judge(info, e.Store);
-        return ext is Health.Attention or Health.Problem ? why : null;
+        var (health, why) = BrowserHealth.Judge(info, e.Store);
+        return health is Health.Attention or Health.Problem ? why : null;
     }
 
     private void Tick()

@@ -52,7 +52,7 @@ namespace ScamCheckPro
                                        || l.Contains("Screen reading of browsers"))
                               .ToList();
             int n = rel.Count(l => l.Contains("BROWSER NOT RESPONDING"));
-            int nearby = rel.Count(l => l.Contains("BROWSER NOT RESPONDING") && l.Contains("WAS reading it"));
+            int whileReading = rel.Count(l => l.Contains("BROWSER NOT RESPONDING") && l.Contains("WAS reading it"));
             int slow = rel.Count(l => l.Contains("Slow screen read"));
 
             var sb = new StringBuilder();
@@ -67,11 +67,11 @@ namespace ScamCheckPro
                 sb.AppendLine("A browser stopped responding " + n + " time" + (n == 1 ? "" : "s") + ".");
                 // There are three cases: none of the freezes, all of them, or only some happened
                 // while reading.
-                sb.AppendLine(nearby == 0
+                sb.AppendLine(whileReading == 0
                     ? "Scam Check Pro was not reading the browser at any of those moments, so they are probably not caused by it."
-                    : nearby == n
+                    : whileReading == n
                         ? "Scam Check Pro was reading the browser EVERY time. Send this file to Harbor Lane Support."
-                        : "Scam Check Pro was reading the browser " + nearby + " of those times. Send this file to Harbor Lane Support.");
+                        : "Scam Check Pro was reading the browser " + whileReading + " of those times. Send this file to Harbor Lane Support.");
             }
             if (slow > 0) sb.AppendLine("Slow screen reads (over 1.5 s): " + slow + ".");
             sb.AppendLine();

@@ -498,7 +498,7 @@ static class HeuristicAnalyzer
         var claimsACompany = GenericSender.IsMatch(s.Name) || RoleName(s.Name, s.Local) || (MailRead.LooksLikeCompany(s.Name) && !MailRead.NameFitsDomain(s.Name, s.Address));
         // With facts known, the disguise test decides; without facts, a company-like or role-like
         // display name does.
-        var provenSender = unnamed || mocksOurMailbox || cc || riskyTld || (facts == null ? claimsACompany : disguisedOurs);
+        var suspectSender = unnamed || mocksOurMailbox || cc || riskyTld || (facts == null ? claimsACompany : disguisedOurs);
         if (mocksOurMailbox) {
             // Hard only with no sender name or with open/verify/sign wording; otherwise a weak
             // 2-point sign.
@@ -521,14 +521,14 @@ static class HeuristicAnalyzer
             var named = OwnSystem(s.Name + "\n" + body, sld);
 
             // Both branches break, so at most one own-company reason is added per message.
-            if (named != null && dressed && provenSender) {
+            if (named != null && dressed && suspectSender) {
                 r.OwnDressReg = host;
                 add(6, $"It pretends to come from your own company (“{named}”), but it was sent from {s.Registrable}, which isn't {host}.", true, true);
                 break;
             }
 
             // The subject or body quotes an address at the user's own domain.
-            if (dressed && provenSender && Regex.IsMatch(body, @"[A-Za-z0-9._%+'-]+@" + Regex.Escape(host) + @"\b", RegexOptions.IgnoreCase)) {
+            if (dressed && suspectSender && Regex.IsMatch(body, @"[A-Za-z0-9._%+'-]+@" + Regex.Escape(host) + @"\b", RegexOptions.IgnoreCase)) {
                 add(3, $"It's a notice about your own {host} email, but it was sent from {s.Registrable}, not from {host}.", false, true);
                 break;
             }
@@ -716,12 +716,12 @@ static class HeuristicAnalyzer
             if (nameFits && established && !random) {
                 r.TrustedSender = true;
                 if (!forwarded) {
-                    r.TrustNote = facts?.Describe() is { Length: > 0 } go0 ? $"It was sent from {reg}, which matches the sender's name. " + go0 : $"It was sent from {reg}, which matches the sender's name.";
+                    r.TrustNote = facts?.Describe() is { Length: > 0 } described ? $"It was sent from {reg}, which matches the sender's name. " + described : $"It was sent from {reg}, which matches the sender's name.";
                 }
             } else if (speaksForItself && established && !random && !risky) {
                 // The subject or name speaks for the sender's own domain, as real company mail does.
                 r.TrustedSender = true;
-                r.TrustNote = facts?.Describe() is { Length: > 0 } go1 ? $"It was sent from {reg}, the company the email says it's from. " + go1 : $"It was sent from {reg}, the company the email says it's from.";
+                r.TrustNote = facts?.Describe() is { Length: > 0 } described ? $"It was sent from {reg}, the company the email says it's from. " + described : $"It was sent from {reg}, the company the email says it's from.";
             }
         }
 
@@ -750,8 +750,8 @@ static class HeuristicAnalyzer
             return null;
         }
 
-        var arguing = DressLure.Matches(msg.Subject + "\n" + body);
-        if (arguing.Count == 0) {
+        var lures = DressLure.Matches(msg.Subject + "\n" + body);
+        if (lures.Count == 0) {
             return null;
         }
 
@@ -773,7 +773,7 @@ static class HeuristicAnalyzer
             foreach (Match m in Regex.Matches(body, @"(?<![A-Za-z0-9])" + Regex.Escape(key) + @"(?![A-Za-z0-9])", RegexOptions.IgnoreCase)) {
                 // A lure in the subject qualifies every mention; otherwise a lure within 400
                 // characters is needed.
-                if (!arguing.Any(l => l.Index < offset || Math.Abs(l.Index - offset - m.Index) <= 400)) {
+                if (!lures.Any(l => l.Index < offset || Math.Abs(l.Index - offset - m.Index) <= 400)) {
                     continue;
                 }
 
@@ -1046,14 +1046,14 @@ static class HeuristicAnalyzer
         // under 0.25 or 6 in a row.
         if (label.Length >= 18) {
             // Long labels get looser thresholds.
-            var vowels = 0;
+            var consonantRun = 0;
             var maxRun = 0;
             foreach (var c in label) {
                 if ("aeiou".Contains(c)) {
-                    vowels = 0;
+                    consonantRun = 0;
                 } else {
-                    vowels++;
-                    maxRun = Math.Max(maxRun, vowels);
+                    consonantRun++;
+                    maxRun = Math.Max(maxRun, consonantRun);
                 }
             }
 

@@ -478,13 +478,13 @@ internal sealed class HomeForm : Form
         var anyOn = addrs.Any(e => e.Status == "on");
         var rows = (canAdd ? 1 : 0) + (anyOn ? 1 : 0) + (hasWho ? 1 : 0);
         var busyH = _emailBusy != null ? BrandUi.S(30) : 0;
-        var cost = anyOn ? BrandUi.S(40) : 0;
+        var tickBoxRowH = anyOn ? BrandUi.S(40) : 0;
         // The card height is added up from the same parts placed below: intro, address rows, busy
         // line, one button row each for add, test and update-info, and the 40 tick-box row.
         // Example: two addresses with one on, no busy line, no name saved: 14 + text + 10 + 128 +
         // 2 × 54 + 40 + 6. A change to the layout below must change this sum too.
         var card = NewCard(BrandUi.S(14) + textH + BrandUi.S(10)
-            + addrs.Count * rowH + busyH + rows * (btnH + gap) + cost + BrandUi.S(6));
+            + addrs.Count * rowH + busyH + rows * (btnH + gap) + tickBoxRowH + BrandUi.S(6));
         var cy = BrandUi.S(14);
 
         card.Controls.Add(Lbl(intro, smallF, BrandColors.TextMuted, new Rectangle(pad, cy, cw - pad * 2, textH)));
@@ -565,7 +565,7 @@ internal sealed class HomeForm : Form
             };
             also.CheckedChanged += (_, _) => Run(() => ManualChecks.EmailReminder = also.Checked);
             card.Controls.Add(also);
-            cy += cost;
+            cy += tickBoxRowH;
         }
 
         if (hasWho)
@@ -692,9 +692,9 @@ internal sealed class HomeForm : Form
                                  .Select(r => (r.Key, r.Value, r.Strong)).ToList();
 
         // "Sign in" is offered for a plan on disk that has no key yet.
-        var show = plan != null && !string.IsNullOrWhiteSpace(plan.Key);
+        var hasKey = plan != null && !string.IsNullOrWhiteSpace(plan.Key);
         var actions = new List<(string Text, BrandButton.Kind Kind, Action Act)>();
-        if (plan != null && !show && ProCodes.Available(_cfg))
+        if (plan != null && !hasKey && ProCodes.Available(_cfg))
             actions.Add(("Sign in", BrandButton.Kind.Primary, EnterCode));
         if (AccountApi.Available(_cfg))
             actions.Add(("Manage my account", BrandButton.Kind.Secondary, () =>
@@ -702,7 +702,7 @@ internal sealed class HomeForm : Form
                 if (!ShellLaunch.Open(AccountApi.AccountUrl(_cfg)))
                     BrandUi.TopMessage("Open this address in your web browser:\n\n" + AccountApi.AccountUrl(_cfg), "BelleZa Scam Check Pro", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }));
-        if (show)
+        if (hasKey)
             actions.Add(("Deactivate this PC", BrandButton.Kind.Neutral, DeactivatePc));
         var android = LicenseService.ShowAndroidReminder(plan);
 
@@ -746,8 +746,8 @@ internal sealed class HomeForm : Form
             // The button loop left 12 after the last button; that is taken back so the note sits
             // 14 below it.
             cy += BrandUi.S(14) - (actions.Count > 0 ? BrandUi.S(12) : 0);
-            var anTxt = Measure(androidNote, BrandFonts.Small, w - pad * 2);
-            card.Controls.Add(Lbl(androidNote, BrandFonts.Small, BrandColors.TextMuted, new Rectangle(pad, cy, w - pad * 2, anTxt)));
+            var androidNoteH = Measure(androidNote, BrandFonts.Small, w - pad * 2);
+            card.Controls.Add(Lbl(androidNote, BrandFonts.Small, BrandColors.TextMuted, new Rectangle(pad, cy, w - pad * 2, androidNoteH)));
             var link = new LinkLabel
             {
                 Text = "Get Scam Check for Android  ›",
@@ -758,7 +758,7 @@ internal sealed class HomeForm : Form
                 BackColor = BrandColors.Card,
                 UseMnemonic = false,
                 AutoSize = false,
-                Bounds = new Rectangle(pad, cy + anTxt + BrandUi.S(2), w - pad * 2, BrandUi.S(26)),
+                Bounds = new Rectangle(pad, cy + androidNoteH + BrandUi.S(2), w - pad * 2, BrandUi.S(26)),
                 AccessibleName = "Get Scam Check for Android (opens the web page)",
             };
             link.LinkClicked += (_, _) => Run(() =>
@@ -964,7 +964,7 @@ internal sealed class HomeForm : Form
         if (needsActivation)
         {
             var w = card.Width - BrandUi.S(36);
-            var pay = new BrandButton
+            var signIn = new BrandButton
             {
                 Text = "Sign in to your account",
                 Variant = BrandButton.Kind.Primary,
@@ -972,7 +972,7 @@ internal sealed class HomeForm : Form
             };
             // Picks up the new license at once rather than on the timer's
             // next tick.
-            pay.Click += (_, _) => Run(() => { EnterCode(); if (!IsDisposed) RefreshLicense(); });
+            signIn.Click += (_, _) => Run(() => { EnterCode(); if (!IsDisposed) RefreshLicense(); });
             var acct = new BrandButton
             {
                 Text = "Manage your account",
@@ -980,7 +980,7 @@ internal sealed class HomeForm : Form
                 Bounds = new Rectangle(BrandUi.S(18), detailsH + BrandUi.S(54), w, BrandUi.S(46)),
             };
             acct.Click += (_, _) => Run(() => { if (AccountApi.Available(_cfg) && !ShellLaunch.Open(AccountApi.AccountUrl(_cfg))) BrandUi.TopMessage("Open this address in your web browser:\n\n" + AccountApi.AccountUrl(_cfg), "BelleZa Scam Check Pro", MessageBoxButtons.OK, MessageBoxIcon.Information); });
-            card.Controls.Add(pay);
+            card.Controls.Add(signIn);
             card.Controls.Add(acct);
             // Hidden without account access, but its space is still kept in cardH.
             acct.Visible = AccountApi.Available(_cfg);

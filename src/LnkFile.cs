@@ -32,7 +32,7 @@ internal static class LnkFile
             var flags   = BitConverter.ToUInt32(d, 20);
             bool unicode = (flags & 0x80) != 0;                              // IsUnicode: strings are UTF-16
             // Times before 1990 or that are out of range come back as null.
-            var workWhenUtc = FileTime(BitConverter.ToInt64(d, 44));
+            var targetWrittenUtc = FileTime(BitConverter.ToInt64(d, 44));
             int p = 76;
 
             // Counted strings share one length-prefixed form.
@@ -64,25 +64,25 @@ internal static class LnkFile
                 int locBase = (int)BitConverter.ToUInt32(d, li + 16);
                 int netBase = (int)BitConverter.ToUInt32(d, li + 20);
                 int commonSuffix = (int)BitConverter.ToUInt32(d, li + 24);
-                var commonNet = commonSuffix > 0 ? Ansi(d, li + commonSuffix) : "";
+                var pathSuffix = commonSuffix > 0 ? Ansi(d, li + commonSuffix) : "";
 
                 // Only headers this large carry the UTF-16 offsets; the ANSI paths below are the
                 // fallback.
                 if (hdr >= 0x24)
                 {
                     int locBaseW = (int)BitConverter.ToUInt32(d, li + 28);
-                    int netBaseW = (int)BitConverter.ToUInt32(d, li + 32);
-                    if (netBaseW > 0) commonNet = Wide(d, li + netBaseW);
-                    if ((lif & 1) != 0 && locBaseW > 0) target = Wide(d, li + locBaseW) + commonNet;
+                    int commonSuffixW = (int)BitConverter.ToUInt32(d, li + 32);
+                    if (commonSuffixW > 0) pathSuffix = Wide(d, li + commonSuffixW);
+                    if ((lif & 1) != 0 && locBaseW > 0) target = Wide(d, li + locBaseW) + pathSuffix;
                 }
                 if (target.Length == 0 && (lif & 1) != 0 && locBase > 0)
-                    target = Ansi(d, li + locBase) + commonNet;
+                    target = Ansi(d, li + locBase) + pathSuffix;
                 if (target.Length == 0 && (lif & 2) != 0 && netBase > 0)       // network path
                 {
                     int device = li + netBase;
                     // The trailing backslash is trimmed so the join leaves exactly one separator.
                     target = Ansi(d, device + (int)BitConverter.ToUInt32(d, device + 8)).TrimEnd('\\')
-                             + (commonNet.Length > 0 ? "\\" + commonNet : "");
+                             + (pathSuffix.Length > 0 ? "\\" + pathSuffix : "");
                 }
                 // Uses LinkInfo's own size, whichever path was read or not.
                 p = li + lis;                                                  // jump clear of LinkInfo
@@ -95,7 +95,7 @@ internal static class LnkFile
             var args = Next(0x020) ?? "";            // command-line arguments
             // With no LinkInfo path, the relative path is the best target left.
             if (target.Length == 0) target = relative;
-            return new Info(target, args, workWhenUtc);
+            return new Info(target, args, targetWrittenUtc);
         }
         catch { return null; }
     }

@@ -506,11 +506,11 @@ internal static class MailRead
         if (all.Count == 0) return -1;
         var live = all.Where(c => !Embedded(lines, c.at)).ToList();
         // A candidate followed by a recipient line is the From line of the opened message.
-        var doubled = live.FirstOrDefault(c => RecipientFollows(lines, c.at));
-        if (doubled.sender != null) return doubled.at;
+        var withRecipient = live.FirstOrDefault(c => RecipientFollows(lines, c.at));
+        if (withRecipient.sender != null) return withRecipient.at;
         // Otherwise the first candidate that is not a row of a message list.
-        var embeddedHeader = live.FirstOrDefault(c => !ListEntry(lines, c.at));
-        if (embeddedHeader.sender != null) return embeddedHeader.at;
+        var notListRow = live.FirstOrDefault(c => !ListEntry(lines, c.at));
+        if (notListRow.sender != null) return notListRow.at;
         // A lone candidate is taken even when it looks like a list row, as long as it is not in a
         // quoted header.
         if (live.Count == 1 && all.Count == 1) return live[0].at;

@@ -32,12 +32,12 @@ internal static class PcStats
     }
 
     /// Stop events counted in memory until the next successful send.
-    private static int _stop;
+    private static int _stopCount;
     /// <summary>
     /// Interlocked, so stops noted on any thread are all counted; Run takes the whole count at
     /// once.
     /// </summary>
-    public static void NoteStop() => Interlocked.Increment(ref _stop);
+    public static void NoteStop() => Interlocked.Increment(ref _stopCount);
 
     /// <summary>Tests redirect this rather than touch the real machine file.</summary>
     internal static string? StatePathOverride;
@@ -117,7 +117,7 @@ internal static class PcStats
                 var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
                 // Exchange takes the count and zeroes it in one step, so stops noted during the
                 // send stay for the next run.
-                var total = Interlocked.Exchange(ref _stop, 0);
+                var total = Interlocked.Exchange(ref _stopCount, 0);
                 var body = Build(cfg, flags, checks, pro, sent, total, today, state.PingDay,
                                  UpdateService.CurrentVersion.ToString(), Environment.OSVersion.Version.Build);
                 if (body is null)
@@ -137,7 +137,7 @@ internal static class PcStats
                 {
                     // The count goes back on a refused send, added to any stops noted in the
                     // meantime.
-                    Interlocked.Add(ref _stop, total);
+                    Interlocked.Add(ref _stopCount, total);
                     Log.Warn("pc stats: server said " + (int)resp.StatusCode);
                     return;
                 }

@@ -28,19 +28,19 @@ internal static class RemoteAppInstaller
         {
             // Launch values containing "://" are treated as addresses and are not checked on disk,
             // so they never count as installed.
-            var onTheServer = cfg.RemoteSupportLaunchUrl ?? "";
-            if (onTheServer.Length > 0 && !onTheServer.Contains("://"))
+            var launchPath = cfg.RemoteSupportLaunchUrl ?? "";
+            if (launchPath.Length > 0 && !launchPath.Contains("://"))
             {
-                if (File.Exists(onTheServer)) return true;
+                if (File.Exists(launchPath)) return true;
                 // Also look for the same folder and file under each Program Files folder.
-                var f = Path.GetFileName(onTheServer);
+                var f = Path.GetFileName(launchPath);
                 // Only the last folder name and the file name are reused. For example, a path
                 // ending in "\Tool\tool.exe" is also looked for as
                 // "<ProgramFiles(x86)>\Tool\tool.exe".
                 foreach (var root in new[] { Environment.GetEnvironmentVariable("ProgramFiles"), Environment.GetEnvironmentVariable("ProgramFiles(x86)") })
                 {
                     if (string.IsNullOrEmpty(root) || string.IsNullOrEmpty(f)) continue;
-                    var parent = Path.GetFileName(Path.GetDirectoryName(onTheServer) ?? "");
+                    var parent = Path.GetFileName(Path.GetDirectoryName(launchPath) ?? "");
                     if (parent.Length > 0 && File.Exists(Path.Combine(root, parent, f))) return true;
                 }
             }

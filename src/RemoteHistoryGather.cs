@@ -78,8 +78,8 @@ internal static class RemoteHistoryGather
         // start among each tool's RemoteHistory.Latest(t, RemoteHistory.ShowPerTool) sessions if that is more recent.
         // Example: with those starts 10, 20 and 30 days ago, the cutoff is 31 days ago. With no
         // sessions the default is now, and the cutoff becomes one day ago.
-        var newest = tools.SelectMany(t => RemoteHistory.Latest(t, RemoteHistory.ShowPerTool)).Select(s => s.StartUtc).DefaultIfEmpty(DateTime.UtcNow).Min();
-        if (newest > cutoff) cutoff = newest.AddDays(-1);
+        var earliest = tools.SelectMany(t => RemoteHistory.Latest(t, RemoteHistory.ShowPerTool)).Select(s => s.StartUtc).DefaultIfEmpty(DateTime.UtcNow).Min();
+        if (earliest > cutoff) cutoff = earliest.AddDays(-1);
         // Windows records are read only when some tool has at least one session.
         if (tools.Any(t => t.Sessions.Count > 0))
         {
@@ -117,10 +117,10 @@ internal static class RemoteHistoryGather
 
             // Capitalises the first character of the CallUs text. An empty text throws, and the
             // catch below then returns null.
-            string local = ServiceArea.Local(cfg)
+            string helpText = ServiceArea.Local(cfg)
                 ? $"Not sure what to do? {char.ToUpperInvariant(ServiceArea.CallUs(cfg)[0])}{ServiceArea.CallUs(cfg)[1..]}."
                 : "Not sure what to do? Ask a family member or someone you trust to look at this page with you.";
-            string html = SessionReport.Build(shown, machine, new SessionReport.Options("On Spot Scam Check Pro", local, !hist.Elevated, DateTime.UtcNow, onlyTool));
+            string html = SessionReport.Build(shown, machine, new SessionReport.Options("On Spot Scam Check Pro", helpText, !hist.Elevated, DateTime.UtcNow, onlyTool));
             var path = outPath ?? Path.Combine(Log.UserDir, "remote-connections.html");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // UTF-8 without a byte-order mark.
@@ -218,12 +218,12 @@ internal static class RemoteHistoryGather
 
             // Prefetch run times for any of the tool's process names, without duplicates, newest
             // first. When not elevated the dictionary is empty, so this list is too.
-            var cleared = t.Procs.SelectMany(p => runs.TryGetValue(p, out var r) ? r : []).Distinct().OrderByDescending(x => x).ToList();
+            var runsUtc = t.Procs.SelectMany(p => runs.TryGetValue(p, out var r) ? r : []).Distinct().OrderByDescending(x => x).ToList();
             // A tool is left out only when it has no session, no run time and no log file.
-            if (sessions.Count == 0 && cleared.Count == 0 && logs.Count == 0) continue;
+            if (sessions.Count == 0 && runsUtc.Count == 0 && logs.Count == 0) continue;
 
             var copied = CopyLogs(t.Pretty, logs, copyDir);
-            tools.Add(new ToolHistory(t.Pretty, t.Product, sessions.Take(20).ToList(), copied, cleared));
+            tools.Add(new ToolHistory(t.Pretty, t.Product, sessions.Take(20).ToList(), copied, runsUtc));
         }
 
         try

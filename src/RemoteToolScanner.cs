@@ -78,10 +78,10 @@ static class RemoteToolScanner
                     // A process on the blocked-name list is reported even when no keyword or
                     // vendor is found. The vendor lookup by process name only runs when
                     // BlockRemote is set.
-                    var byLabel = AnyOf(hay2, remote) ?? (bad && cfg.BlockRemote ? RemoteTools.VendorOf(name) : null);
-                    if (bad || byLabel != null)
-                        Add(found, seen, CategoryOf(byLabel, name), GroupOf(byLabel, company, p.ProcessName),
-                            TokenOf(byLabel, company, p.ProcessName), "Running now", p.ProcessName, "", "");
+                    var remoteKeyword = AnyOf(hay2, remote) ?? (bad && cfg.BlockRemote ? RemoteTools.VendorOf(name) : null);
+                    if (bad || remoteKeyword != null)
+                        Add(found, seen, CategoryOf(remoteKeyword, name), GroupOf(remoteKeyword, company, p.ProcessName),
+                            TokenOf(remoteKeyword, company, p.ProcessName), "Running now", p.ProcessName, "", "");
                     else if (pkw != null)
                         Add(found, seen, PupCat, GroupOf(pkw, company, p.ProcessName),
                             TokenOf(pkw, company, p.ProcessName), "Running now", p.ProcessName, "", "");

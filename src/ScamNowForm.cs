@@ -196,8 +196,8 @@ namespace ScamCheckPro
         private void Step(int n, string title, string text, params (string Label, Action Act)[] buttons)
         {
             // The badge runs from 14 to 56, and 14 more puts the text column at 70.
-            int btnW = BrandUi.S(70);                             // left edge of the text, after the badge and the gap
-            int tw = W - btnW - BrandUi.S(16);
+            int textX = BrandUi.S(70);                             // left edge of the text, after the badge and the gap
+            int tw = W - textX - BrandUi.S(16);
             using var fTitle = BrandFonts.BodyBold;
             using var fBody  = BrandFonts.Small;
             int titleH = Measure(title, fTitle, tw);
@@ -223,15 +223,15 @@ namespace ScamCheckPro
             });
 
             card.Controls.Add(Lbl(title, BrandFonts.BodyBold, BrandColors.TextDark,
-                new Rectangle(btnW, BrandUi.S(14), tw, titleH)));
+                new Rectangle(textX, BrandUi.S(14), tw, titleH)));
             card.Controls.Add(Lbl(text, BrandFonts.Small, BrandColors.TextDark,
-                new Rectangle(btnW, BrandUi.S(18) + titleH, tw, textH)));
+                new Rectangle(textX, BrandUi.S(18) + titleH, tw, textH)));
 
             int by = BrandUi.S(24) + titleH + textH;
             foreach (var (label, act) in buttons)
             {
                 var b = new BrandButton { Text = label, Variant = BrandButton.Kind.Secondary,
-                                       Bounds = new Rectangle(btnW, by, tw, btnH) };
+                                       Bounds = new Rectangle(textX, by, tw, btnH) };
                 // Errors from an action are logged, not rethrown, so a failing action doesn't
                 // escape the click handler.
                 b.Click += (_, _) => { try { act(); } catch (Exception ex) { Log.Error("scam-now action: " + ex.Message); } };

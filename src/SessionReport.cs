@@ -123,8 +123,8 @@ ul.raw li,ul.logs li{overflow-wrap:anywhere;font-size:14px}a{color:var(--brand)}
 
     static void Session(StringBuilder sb, RemoteSession s, DateTime? next, List<Activity> all, Options o)
     {
-        (DateTime hour, DateTime end, DateTime until) = ActivityText.Window(s, next, o.NowUtc);
-        var during = ActivityText.Between(all, hour, end);
+        (DateTime from, DateTime end, DateTime until) = ActivityText.Window(s, next, o.NowUtc);
+        var during = ActivityText.Between(all, from, end);
         // Starts one tick past the end so the after window doesn't share its first instant with
         // the during window.
         var after = ActivityText.Between(all, end.AddTicks(1), until);

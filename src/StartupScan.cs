@@ -581,11 +581,11 @@ internal static class StartupScan
     private static IEnumerable<StartEntry> ActiveSetup()
     {
         var found = new List<StartEntry>();
-        foreach (var care in new[] {
+        foreach (var keyPath in new[] {
                      @"SOFTWARE\Microsoft\Active Setup\Installed Components",
                      @"SOFTWARE\WOW6432Node\Microsoft\Active Setup\Installed Components" })
         {
-            using var root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(care);
+            using var root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath);
             if (root == null) continue;
 
             foreach (var name in root.GetSubKeyNames())
@@ -599,7 +599,7 @@ internal static class StartupScan
                     // Only an integer 0 marks a component as not installed. A missing or
                     // non-integer IsInstalled counts as installed.
                     bool installed = k!.GetValue("IsInstalled") is not int i || i != 0;
-                    string id = $"activesetup|{care}\\{name}";
+                    string id = $"activesetup|{keyPath}\\{name}";
                     if (!installed && !StartupControl.IsTurnedOffByUs(id)) continue;
 
                     // Label order: the key's default value, then ComponentID, then the key name,
@@ -620,11 +620,11 @@ internal static class StartupScan
     /// </summary>
     private static IEnumerable<StartEntry> AppInit()
     {
-        foreach (var care in new[] { AppInitKey,
+        foreach (var keyPath in new[] { AppInitKey,
                      @"SOFTWARE\WOW6432Node\Microsoft\Windows NT\CurrentVersion\Windows" })
         {
             RegistryKey? k = null;
-            try { k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(care); } catch { }
+            try { k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(keyPath); } catch { }
             using var _ = k;
             if (k == null) continue;
 
@@ -633,7 +633,7 @@ internal static class StartupScan
             // string value counts as off.
             bool live = k.GetValue("LoadAppInit_DLLs") is int l && l != 0;
 
-            string id = "appinit|" + care;
+            string id = "appinit|" + keyPath;
             // An empty DLL list is never listed, even when we switched it off.
             if (dlls.Trim().Length == 0) continue;
             if (!live && !StartupControl.IsTurnedOffByUs(id)) continue;

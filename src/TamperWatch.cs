@@ -158,8 +158,8 @@ internal sealed class TamperWatch : IDisposable
                 any = true;
                 // This keeps the second byte of productState. Only 0x10 or 0x11 counts as on, and
                 // any single product that is on makes the whole result on.
-                uint signatures = (Convert.ToUInt32(mo["productState"] ?? 0u) >> 8) & 0xFF;
-                if (signatures == 0x10 || signatures == 0x11) on = true;
+                uint scannerState = (Convert.ToUInt32(mo["productState"] ?? 0u) >> 8) & 0xFF;
+                if (scannerState == 0x10 || scannerState == 0x11) on = true;
             }
             s.AntivirusOn = any ? on : null;
         }

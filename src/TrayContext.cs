@@ -102,16 +102,16 @@ namespace ScamCheckPro
             // flag; a crash left it to the watchdog. Anything else means someone
             // stopped protection without asking, usually from Task Manager, and that
             // is exactly what a scammer tells a person to do.
-            var restarted = AutoStart.TakeStartReason();
+            var startReason = AutoStart.TakeStartReason();
             // TakeStartReason returns the reason once. "closed" is recorded as a risk signal;
             // "crash" is only logged; any other value, including null, is ignored.
-            if (restarted == "closed")
+            if (startReason == "closed")
             {
                 RiskSignals.Record(
                     "BelleZa Scam Check Pro had been closed without using Exit (for example from Task Manager) and was restarted automatically",
                     serious: false, alertFamily: true, routine: false);
             }
-            else if (restarted == "crash")
+            else if (startReason == "crash")
             {
                 // The watchdog restart is enough here. Mentioning it only added noise.
                 Log.Warn("Restarted by the watchdog after an error.");
