@@ -13,7 +13,7 @@ namespace ScamCheckPro
     internal static class BrowserRestart
     {
         // Paths looked up while a browser was still running, kept so it can be opened again after it is closed.
-        private static readonly System.Collections.Generic.Dictionary<string, string> knownExe = new();
+        private static readonly System.Collections.Generic.Dictionary<string, string> KnownExe = new();
 
         internal static string Question(string browser)
         {
@@ -203,7 +203,7 @@ namespace ScamCheckPro
             if (reopen)
             {
                 string? found = ShellLaunch.BrowserExe(process);
-                if (found != null) lock (knownExe) knownExe[process] = found;
+                if (found != null) lock (KnownExe) KnownExe[process] = found;
             }
 
             // Only a browser with windows gets the polite wait.
@@ -223,7 +223,7 @@ namespace ScamCheckPro
                 // A missing path or a failed launch is not reported to the caller. Only exceptions
                 // are logged.
                 string? exe = ShellLaunch.BrowserExe(process);
-                if (exe == null) lock (knownExe) { if (knownExe.TryGetValue(process, out var saved)) exe = saved; }
+                if (exe == null) lock (KnownExe) { if (KnownExe.TryGetValue(process, out var saved)) exe = saved; }
                 if (exe != null) ShellLaunch.Open(exe, "--restore-last-session", preferNoShellRoute: false);
             }
             catch (System.Exception ex) { Log.Error("browser reopen: " + ex.Message); }

@@ -1,8 +1,8 @@
 using System.Diagnostics;
-using Microsoft.Win32;
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Microsoft.Win32;
 
 namespace ScamCheckPro;
 

@@ -42,7 +42,7 @@ internal static class ReleaseTools
     public const string ResultFile = "my-settings-result.txt";
 
     // Shared read and merge options (kept in one place).
-    private static readonly JsonDocumentOptions Lenient = new JsonDocumentOptions
+    internal static readonly JsonDocumentOptions Lenient = new JsonDocumentOptions
     { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };
     private static readonly JsonSerializerOptions Pretty = new JsonSerializerOptions
     { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };

@@ -401,8 +401,7 @@ internal sealed class UpdateService : IDisposable
         // A local file whose root isn't an object skips both loops, and the pushed config is
         // returned unchanged.
         // The local file is read as leniently as a hand edit may leave it, comments and trailing commas included.
-        var localNode = JsonNode.Parse(Encoding.UTF8.GetString(Bytes.StripBom(localBytes)), documentOptions:
-            new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject;
+        var localNode = JsonNode.Parse(Encoding.UTF8.GetString(Bytes.StripBom(localBytes)), null, ReleaseTools.Lenient) as JsonObject;
         if (localNode is not null)
         {
             foreach (var key in PreserveKeys)
